@@ -1,0 +1,18 @@
+using Newtonsoft.Json;
+
+namespace ApiModels
+{
+    internal sealed class FnvHash
+    {
+        internal static uint ComputeHash(string g)
+        {
+            // Null input returns 0, which a real string can also hash to.
+            if (g == null) return 0;
+            uint h = 2166136261;
+            // FNV-1a over UTF-16 code units rather than bytes. The product widens to long and the
+            // cast keeps the low 32 bits, so it wraps instead of overflowing.
+            for (int i = 0; i < g.Length; i++) h = (uint)((g[i] ^ h) * 16777619);
+            return h;
+        }
+    }
+}
