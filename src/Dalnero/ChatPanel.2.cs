@@ -114,7 +114,7 @@ namespace Dalnero
             VaultParam param = PendingParams[0];
             // If extraction fails or yields only whitespace, the whole reply, minus quoting,
             // becomes the value.
-            if (!TryExtractParameterValue(PendingClarifyEntry, param, reply, out string value) || string.IsNullOrWhiteSpace(value))
+            if (!ApplyParamValue(PendingClarifyEntry, param, reply, out string value) || string.IsNullOrWhiteSpace(value))
                 value = NormalizeQuotedText(reply);
             if (ParseParamKind(param.Name) == ParamKind.PrimaryAlt) value = value.ToUpperInvariant();
 
@@ -154,7 +154,7 @@ namespace Dalnero
                 if (!Regex.IsMatch(reply ?? "", "Which (?:one|column|field|date)[^?]*\\?", RegexOptions.IgnoreCase)) return;
 
                 VaultEntry entry = FindScript(ChatInput);
-                VaultParam param = entry?.Parameters?.FirstOrDefault(PredicateCache.Instance2.IsRequiredStringParam);
+                VaultParam param = entry?.Parameters?.FirstOrDefault(PredicateCache.IsRequiredStringParam);
                 if (param == null) return;
 
                 PendingClarifyEntry = ChatInput;
@@ -352,11 +352,11 @@ namespace Dalnero
                 string entryName = FindScript(ChatInput)?.Name;
                 if (!string.IsNullOrWhiteSpace(entryName)) return entryName;
             }
-            string lastRequest = ChatHistory.LastOrDefault(PredicateCache.Instance2.IsUserTurn)?.content;
+            string lastRequest = ChatHistory.LastOrDefault(PredicateCache.IsUserTurn)?.content;
             if (!string.IsNullOrWhiteSpace(lastRequest)) {
                 List<string> words = Regex.Replace(lastRequest, "[^\\w\\s]", " ")
                     .Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                    .Where(PredicateCache.Instance2.IsNotFillerWord)
+                    .Where(PredicateCache.IsNotFillerWord)
                     .Take(5)
                     .ToList();
                 // Up to five words after filler removal, title-cased, e.g. "add fire rating column
@@ -470,7 +470,7 @@ namespace Dalnero
                 || Regex.IsMatch(context.Source, "\"[^\"]+\"");
             if (!namesTarget) return null;
 
-            VaultEntry entry = entries.FirstOrDefault(PredicateCache.Instance2.IsB311Entry);
+            VaultEntry entry = entries.FirstOrDefault(PredicateCache.IsB311Entry);
             if (entry == null) return null;
             if (!string.IsNullOrEmpty(entry.Status) && entry.Status != "DONE" && entry.Status != "READY") return null;
             return entry.CsharpFile;
@@ -489,7 +489,7 @@ namespace Dalnero
             if (Regex.IsMatch(item, "\\b(?:column|field|parameter|revision|cloud|tag|note|dimension|title)\\b", RegexOptions.IgnoreCase)) return null;
             if (Regex.IsMatch(item, "^(?:the\\s+|this\\s+|that\\s+|current\\s+|active\\s+)?(?:view|views|it|this|that|something|one)$", RegexOptions.IgnoreCase)) return null;
 
-            VaultEntry entry = entries.FirstOrDefault(PredicateCache.Instance2.IsB204Entry);
+            VaultEntry entry = entries.FirstOrDefault(PredicateCache.IsB204Entry);
             if (entry == null) return null;
             if (!string.IsNullOrEmpty(entry.Status) && entry.Status != "DONE" && entry.Status != "READY") return null;
             return entry.CsharpFile;

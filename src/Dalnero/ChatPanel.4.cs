@@ -283,14 +283,14 @@ namespace Dalnero
             currentRevision = 0;
             HideAnalyzing();
             AddMessage("assistant", message);
-            AddActionButton("Reconnect", ReloadSnapshot);
+            AddActionButton("Reconnect", BeginResultWait);
         }
 
         void ReportStaleHeartbeat(double staleSeconds, string source, string lastState)
         {
             AddMessage("assistant", "Revit didn't finish that one. Press Escape in Revit if a command is active,"
                 + " then try again, or press Reconnect.");
-            AddActionButton("Reconnect", ReloadSelection);
+            AddActionButton("Reconnect", ResumeResultWait);
             if (DalneroConfig.DogfoodMode)
             {
                 // The caller passes a value at or near double.MaxValue when no heartbeat was ever

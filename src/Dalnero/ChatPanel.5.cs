@@ -222,8 +222,8 @@ namespace Dalnero
 
             // Header
             LogoImage = new System.Windows.Controls.Image();
-            HeaderText = new TextBlock();
-            NewChatButton = new Button();
+            HeaderText = new TextBlock { Text = "Dalnero" };
+            NewChatButton = new Button { Content = "☁ Cloud" };
             NewChatButton.Click += OnModeToggled;
             var header = new StackPanel { Orientation = Orientation.Horizontal };
             header.Children.Add(LogoImage);
@@ -234,20 +234,20 @@ namespace Dalnero
             var tools = new System.Windows.Controls.WrapPanel();
             for (int i = 0; i < 7; i++)
             {
-                var runButton = new Button();
+                var runButton = new Button { Content = ToolButtons[i].Label, Tag = ToolButtons[i].Command };
                 runButton.Click += OnRunClicked;
                 tools.Children.Add(runButton);
             }
-            var screenshotButton = new Button();
+            var screenshotButton = new Button { Content = "Analyze view" };
             screenshotButton.Click += OnScreenshotClick;
             tools.Children.Add(screenshotButton);
-            var captureButton = new Button();
+            var captureButton = new Button { Content = "Screenshot" };
             captureButton.Click += RequestScreenshot;
             tools.Children.Add(captureButton);
-            var saveWorkflowButton = new Button();
+            var saveWorkflowButton = new Button { Content = "Save Workflow" };
             saveWorkflowButton.Click += OnSaveWorkflowClick;
             tools.Children.Add(saveWorkflowButton);
-            var playbookButton = new Button();
+            var playbookButton = new Button { Content = "Playbook" };
             playbookButton.Click += OnPlaybookClick;
             tools.Children.Add(playbookButton);
 
@@ -257,20 +257,20 @@ namespace Dalnero
 
             // Input
             PlaceholderText = new TextBlock { IsHitTestVisible = false };
-            InputBox = new System.Windows.Controls.TextBox();
+            InputBox = new System.Windows.Controls.TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap };
             InputBox.PreviewKeyDown += OnInputKeyDown;
+            InputBorder = new Border { Child = PlaceholderText, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
             var inputGrid = new Grid();
             inputGrid.Children.Add(InputBox);
-            inputGrid.Children.Add(PlaceholderText);
-            InputBorder = new Border { Child = inputGrid };
+            inputGrid.Children.Add(InputBorder);
 
-            SendButton = new Button();
+            SendButton = new Button { Content = "📎 PDF" };
             SendButton.Click += OnAttachClicked;
-            ClearButton = new Button();
+            ClearButton = new Button { Content = "Cancel", Visibility = Visibility.Collapsed };
             ClearButton.Click += OnCancelClicked;
-            CancelButton = new Button();
+            CancelButton = new Button { Content = "New chat" };
             CancelButton.Click += OnClearClicked;
-            SettingsButton = new Button();
+            SettingsButton = new Button { Content = "Send" };
             SettingsButton.Click += OnSendClicked3;
             var inputButtons = new StackPanel { Orientation = Orientation.Horizontal };
             inputButtons.Children.Add(SendButton);
@@ -283,9 +283,9 @@ namespace Dalnero
             // Prompt area
             AvatarImage = new System.Windows.Controls.Image();
             PromptBox = new System.Windows.Controls.TextBox();
-            RunButton = new Button();
-            RunButton.Click += OnSendClicked;
-            FooterText = new TextBlock();
+            RunButton = new Button { Content = "Activate" };
+            RunButton.Click += OnSendClick;
+            FooterText = new TextBlock { Text = "Enter your Dalnero license key.", TextWrapping = TextWrapping.Wrap };
             var promptStack = new StackPanel();
             promptStack.Children.Add(AvatarImage);
             promptStack.Children.Add(PromptBox);
@@ -305,8 +305,8 @@ namespace Dalnero
             root.Children.Add(StatusText);
             DockPanel.SetDock(inputButtons, Dock.Bottom);
             root.Children.Add(inputButtons);
-            DockPanel.SetDock(InputBorder, Dock.Bottom);
-            root.Children.Add(InputBorder);
+            DockPanel.SetDock(inputGrid, Dock.Bottom);
+            root.Children.Add(inputGrid);
             root.Children.Add(ChatScroller);
 
             Content = root;

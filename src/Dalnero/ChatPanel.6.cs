@@ -19,12 +19,12 @@ namespace Dalnero
 {
     public partial class ChatPanel : UserControl, IDockablePaneProvider
     {
-        static readonly string CloudflareUrl = "https://ai-proxy.example";
+        static readonly string PdfOutputFolder = "https://ai-proxy.example";
         /// <summary>
         /// static readonly: the config values are read once, when the type is first used. Later
         /// changes to DalneroConfig are not seen until the add-in reloads.
         /// </summary>
-        static readonly string CloudModelId = DalneroConfig.ModelId;
+        static readonly string ModelId = DalneroConfig.ModelId;
         static readonly string LocalUrl = DalneroConfig.LocalUrl;
         static readonly string LocalModelId = DalneroConfig.LocalModelId;
 
@@ -369,21 +369,21 @@ namespace Dalnero
         /// Both paths are fixed at type initialization from ExchangeFolder, so that folder must be
         /// settled before ChatPanel is first touched.
         /// </summary>
-        static readonly string PendingScriptFile = Path.Combine(IdlingScriptRunner.ExchangeFolder, "pdf_import.cs");
-        static readonly string PdfReplyFile = Path.Combine(IdlingScriptRunner.ExchangeFolder, "pdf_import.json");
+        static readonly string PdfImportScriptPath = Path.Combine(IdlingScriptRunner.ExchangeFolder, "pdf_import.cs");
+        static readonly string PdfImportResultPath = Path.Combine(IdlingScriptRunner.ExchangeFolder, "pdf_import.json");
         // Spinner frames for progress visualization
-        private static readonly string[] spinnerFrames = { "◰", "◳", "◲", "◱" };
+        private static readonly string[] SpinnerFrames = { "◰", "◳", "◲", "◱" };
         /// <summary>
         /// Static, so one value is shared by every ChatPanel instance. It starts as "", not null.
         /// </summary>
         private static string CurrentSheetIds = "";
-        static readonly string SavedScriptsFile = Path.Combine(IdlingScriptRunner.ExchangeFolder, "saved_scripts.json");
+        static readonly string SavedScriptsPath = Path.Combine(IdlingScriptRunner.ExchangeFolder, "saved_scripts.json");
 
         /// <summary>
         /// Matched exactly against script keys; spelling must agree with the keys used where
         /// scripts are registered.
         /// </summary>
-        static readonly string[] ResetOverrideScriptKeys = { "build_model", "tag_rooms", "add_dimensions", "tag_structural", "tag_columns" };
+        static readonly string[] PresetScriptNames = { "build_model", "tag_rooms", "add_dimensions", "tag_structural", "tag_columns" };
         /// <summary>
         /// Matches whole words only, ignoring case. "Delete the walls" matches, but "deleted" and
         /// "deletes" do not, because a letter follows without a word boundary. A lone "remove" or
@@ -428,7 +428,7 @@ namespace Dalnero
         /// find the same entry. "grey" and "gray" are both listed so either spelling resolves to
         /// (128, 128, 128).
         /// </summary>
-        static readonly Dictionary<string, (int r, int g, int b)> ColorWords = new Dictionary<string, (int r, int g, int b)>(StringComparer.OrdinalIgnoreCase)
+        static readonly Dictionary<string, (int r, int g, int b)> ColorRgbByName = new Dictionary<string, (int r, int g, int b)>(StringComparer.OrdinalIgnoreCase)
         {
             ["red"]     = (230, 60, 60),
             ["blue"]    = (70, 120, 230),
@@ -449,7 +449,7 @@ namespace Dalnero
         /// Unlike the other word tables, this set uses Ordinal comparison, so it is case-sensitive.
         /// "The" or "Please" are not members unless the caller lowercases first.
         /// </summary>
-        static readonly HashSet<string> RunnableWords = new HashSet<string>(StringComparer.Ordinal)
+        static readonly HashSet<string> StopWords = new HashSet<string>(StringComparer.Ordinal)
         { "a", "an", "the", "to", "of", "in", "on", "for", "and", "or", "my", "this", "that",
           "all", "with", "from", "into", "at", "is", "are", "do", "does", "please", "can",
           "you", "me", "it", "up", "new", "add", "create", "make", "generate", "put", "set" };
@@ -499,14 +499,14 @@ namespace Dalnero
         { return (p ?? "").Replace('\\', '/').Trim(); }
 
         /// <summary>
-        /// Compares against entryId, not a display name, ignoring case. A null key is compared as
+        /// Compares against Id, not a display name, ignoring case. A null key is compared as
         /// "". With duplicate ids the first in list order wins. No match gives null, and entries
         /// itself must be non-null.
         /// </summary>
         internal static VaultEntry FindEntryByName(List<VaultEntry> entries, string scriptKey)
         {
             return entries.FirstOrDefault(e =>
-                string.Equals(e.entryId, scriptKey ?? "", StringComparison.OrdinalIgnoreCase));
+                string.Equals(e.Id, scriptKey ?? "", StringComparison.OrdinalIgnoreCase));
         }
 
         void BubblePlanCancel() { AddMessage("tool", "❌ Cancelled by user: no retry."); }

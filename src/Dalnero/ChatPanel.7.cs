@@ -108,7 +108,7 @@ namespace Dalnero
             internal void Run()
             {
                 (string reply, string script) = SplitExecuteBlock(InputText);
-                if (Panel.ShouldRetryEmpty(script, reply))
+                if (IsEmptyOrStalling(script, reply))
                 {
                     IsHandled = Panel.HandleEmptyResponse(UserText);
                 }
@@ -174,7 +174,7 @@ namespace Dalnero
             internal void Run()
             {
                 (string reply, string script) = SplitExecuteBlock(RawReply);
-                if (Panel.ShouldRetryEmpty(script, reply))
+                if (IsEmptyOrStalling(script, reply))
                 {
                     IsHandled = Panel.HandleEmptyResponse(Panel.lastPrompt);
                 }

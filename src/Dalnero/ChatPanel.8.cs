@@ -35,7 +35,7 @@ namespace Dalnero
                 AppendRoutingLog($"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\tCACHE\tttl={DalneroConfig.CacheTtl}");
             }
 
-            string context = ReadModelContext();
+            string context = ModelContextGatherer.ReadContextString();
             List<object> messages = new List<object>();
 
             // System entries are dropped here because the cloud request carries its system text in
