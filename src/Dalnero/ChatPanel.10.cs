@@ -556,7 +556,7 @@ namespace Dalnero
         async Task SendScriptResultAsync(string feedback, bool isFinalAttempt)
         {
             ChatHistory.Add(new ChatMessage { Role = "user", content = feedback, Command = currentCommandId });
-            StartThinking("Dalnero is reading the result");
+            ShowThinking();
             try
             {
                 for (int attempt = 0; attempt < 2; attempt++)
@@ -576,7 +576,7 @@ namespace Dalnero
             }
             finally
             {
-                StopThinking();
+                HideThinking();
             }
         }
 
