@@ -150,16 +150,21 @@ namespace Dalnero {
                     Fail(result, "compile", compileErrors);
                     return;
                 }
-                object value;
+                JObject reported;
                 try {
-                    value = entry.Invoke(null, new object[] { app, output });
+                    object value = entry.Invoke(null, new object[] { app, output });
+                    reported = value == null ? new JObject() : JObject.FromObject(value);
                 } catch (TargetInvocationException ex) {
                     Exception inner = ex.InnerException ?? ex;
                     result["output"] = output.ToString();
                     Fail(result, "runtime", inner.GetType().Name + ": " + inner.Message + "\n" + inner.StackTrace);
                     return;
+                } catch (Exception ex) when (ex is JsonException || ex is ArgumentException) {
+                    // __result__ is not an object of plain values (a number, or Revit elements).
+                    result["output"] = output.ToString();
+                    Fail(result, "runtime", "__result__ could not be read: " + ex.Message);
+                    return;
                 }
-                JObject reported = value == null ? new JObject() : JObject.FromObject(value);
                 result["success"] = reported["success"]?.Type == JTokenType.Boolean ? (bool)reported["success"] : true;
                 result["message"] = reported["message"]?.ToString() ?? "";
                 result["count"] = reported["count"];
