@@ -38,6 +38,7 @@ namespace Dalnero
         Button RunButton;
         TextBlock FooterText;
         Grid RootGrid;
+        System.Windows.Controls.WrapPanel ToolsPanel;
 
         /// <summary>
         /// The seven tool buttons: "vault:" runs that recipe file, anything else is sent as typed.
@@ -130,9 +131,8 @@ namespace Dalnero
         public ChatPanel()
         {
             InitializeComponent();
-            // Chat stays off until a licence is verified (StartSession turns it on).
-            InputBox.IsEnabled = false;
-            SettingsButton.IsEnabled = false;
+            // Chat and every action stay off until a licence is verified (StartSession).
+            SetSessionEnabled(false);
             Loaded += RefreshActiveSheetDots;
             StatusText.MouseLeftButtonUp += OnReconnectClicked;
             linkTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
@@ -198,13 +198,18 @@ namespace Dalnero
 
         void StartSession()
         {
-            InputBox.IsEnabled = true;
-            SettingsButton.IsEnabled = true;
+            SetSessionEnabled(true);
             RootGrid.Visibility = Visibility.Collapsed;
             if (ApiModels.License.LastLicenseName != null) HeaderText.Text = "Dalnero · " + ApiModels.License.LastLicenseName;
             AddMessage("assistant", "Ready. Ask me to do something in this model.");
             EnsureSuggestions();
             InputBox.Focus();
+        }
+
+        void SetSessionEnabled(bool enabled)
+        {
+            foreach (UIElement control in new UIElement[] { InputBox, SettingsButton, SendButton, CancelButton, ToolsPanel })
+                control.IsEnabled = enabled;
         }
 
         // Runs when the pane is shown: the link dot, and a saved licence while chat is still off.

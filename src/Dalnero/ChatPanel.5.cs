@@ -231,7 +231,7 @@ namespace Dalnero
             header.Children.Add(NewChatButton);
 
             // Tool buttons
-            var tools = new System.Windows.Controls.WrapPanel();
+            var tools = ToolsPanel = new System.Windows.Controls.WrapPanel();
             for (int i = 0; i < 7; i++)
             {
                 var runButton = new Button { Content = ToolButtons[i].Label, Tag = ToolButtons[i].Command };

@@ -60,8 +60,10 @@ namespace Dalnero {
         /// </summary>
         public static string Reconnect() {
             if (host == null) return "not-started";
+            // Created before the old one goes, so a refused Create leaves the old event in place.
+            ExternalEvent fresh = ExternalEvent.Create(instance);
             Detach();
-            RunEvent = ExternalEvent.Create(instance);
+            RunEvent = fresh;
             if (DalneroConfig.DisableIdling) return "event-recreated idling=disabled";
             host.Idling += instance.OnIdling;
             return "event-recreated idling=attached";
