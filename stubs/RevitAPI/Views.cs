@@ -134,6 +134,7 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings(OverrideGraphicSettings other)
         {
             ProjectionLineColor = other.ProjectionLineColor;
+            CutLineColor = other.CutLineColor;
             SurfaceForegroundPatternColor = other.SurfaceForegroundPatternColor;
             SurfaceForegroundPatternId = other.SurfaceForegroundPatternId;
             IsSurfaceForegroundPatternVisible = other.IsSurfaceForegroundPatternVisible;
@@ -143,6 +144,7 @@ namespace Autodesk.Revit.DB
         }
 
         public Color ProjectionLineColor { get; private set; } = Color.InvalidColorValue;
+        public Color CutLineColor { get; private set; } = Color.InvalidColorValue;
         public Color SurfaceForegroundPatternColor { get; private set; } = Color.InvalidColorValue;
         public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
         public bool IsSurfaceForegroundPatternVisible { get; private set; } = true;
@@ -151,6 +153,7 @@ namespace Autodesk.Revit.DB
         public bool IsCutForegroundPatternVisible { get; private set; } = true;
 
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color ?? throw new ArgumentNullException(nameof(color)); return this; }
+        public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color ?? throw new ArgumentNullException(nameof(color)); return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color ?? throw new ArgumentNullException(nameof(color)); return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId fillPatternId) { SurfaceForegroundPatternId = fillPatternId ?? ElementId.InvalidElementId; return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternVisible(bool visible) { IsSurfaceForegroundPatternVisible = visible; return this; }

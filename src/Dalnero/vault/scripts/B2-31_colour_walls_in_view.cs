@@ -1,5 +1,6 @@
-// B2-31 Colour walls in the active view: overrides the projection line colour of every wall shown
-// in the active view. Other overrides on the walls (e.g. a fill colour) are kept.
+// B2-31 Colour walls in the active view: overrides the projection and cut line colours of every wall
+// shown in the active view (a plan draws its walls with cut lines). Other overrides on the walls
+// (e.g. a fill colour) are kept.
 int r = -1;
 int g = -1;
 int b = -1;
@@ -27,6 +28,7 @@ else
         {
             OverrideGraphicSettings settings = view.GetElementOverrides(wall.Id);
             settings.SetProjectionLineColor(colour);
+            settings.SetCutLineColor(colour);
             view.SetElementOverrides(wall.Id, settings);
         }
         tx.Commit();
