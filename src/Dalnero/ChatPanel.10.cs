@@ -582,6 +582,8 @@ namespace Dalnero
             finally
             {
                 HideThinking();
+                // A corrected or follow-up script that the answer raised is still waited for.
+                if (lastCommandText != null) ClearButton.Visibility = Visibility.Visible;
             }
         }
 

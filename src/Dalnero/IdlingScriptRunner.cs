@@ -55,18 +55,14 @@ namespace Dalnero {
         }
 
         /// <summary>
-        /// Re-creates the external event and re-attaches the Idling hook. Returns a short text
-        /// for the routing log.
+        /// Called from a click, outside Revit's API context, where Revit refuses both
+        /// ExternalEvent.Create and hooking Idling; the event and the hook made at startup stay as
+        /// they are. Raises RunEvent, so the runner's next pass writes a fresh heartbeat. Returns a
+        /// short text for the routing log.
         /// </summary>
         public static string Reconnect() {
-            if (host == null) return "not-started";
-            // Created before the old one goes, so a refused Create leaves the old event in place.
-            ExternalEvent fresh = ExternalEvent.Create(instance);
-            Detach();
-            RunEvent = fresh;
-            if (DalneroConfig.DisableIdling) return "event-recreated idling=disabled";
-            host.Idling += instance.OnIdling;
-            return "event-recreated idling=attached";
+            if (RunEvent == null) return "not-started";
+            return "event-raised:" + RunEvent.Raise();
         }
 
         public string GetName() => "Dalnero script runner";

@@ -62,6 +62,25 @@ namespace Dalnero.Tests
             Assert.InRange(DateTime.UtcNow - DateTime.Parse((string)beat["time"]).ToUniversalTime(), TimeSpan.Zero, TimeSpan.FromMinutes(1));
         }
 
+        // Job: Reconnect, pressed outside Revit's API context, raises the runner's event, so the
+        // host's next pump writes a fresh heartbeat through it while no idle pass is due.
+        [Fact]
+        public void ReconnectRaisesTheEventPass()
+        {
+            Exchange.Reset();
+            UIControlledApplication host = Exchange.Open(Exchange.Model("Reconnect", 10));
+            IdlingScriptRunner.Attach(host);
+            try
+            {
+                host.Pump();
+                Assert.Equal("idling", (string)Exchange.Heartbeat()["via"]);
+                Assert.StartsWith("event-raised", IdlingScriptRunner.Reconnect());
+                host.Pump();
+                Assert.Equal("event", (string)Exchange.Heartbeat()["via"]);
+            }
+            finally { IdlingScriptRunner.Detach(); }
+        }
+
         // A script's own verdict is passed on; a script that reports nothing counts as a success.
         [Theory]
         [InlineData("__result__ = new { success = false, message = \"No doors in this model.\" };", false, "No doors in this model.")]
