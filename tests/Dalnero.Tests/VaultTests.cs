@@ -62,6 +62,57 @@ namespace Dalnero.Tests
             Assert.Contains("Highlighted walls overlap", (string)result["message"]);
         }
 
+        /// <summary>The entry's script with each "name=value" written into its declaration, as ChatPanel.ApplyParamValue does.</summary>
+        static string Script(string id, params string[] values)
+        {
+            string code = File.ReadAllText(Path.Combine(VaultFolder, Entries().Single(e => e.Id == id).CsharpFile), Encoding.UTF8);
+            foreach (string pair in values)
+            {
+                string name = pair.Substring(0, pair.IndexOf('=')), value = pair.Substring(pair.IndexOf('=') + 1);
+                code = Regex.Replace(code, "\\b(string|int|double) " + name + " = [^;]*;",
+                    m => m.Groups[1].Value + " " + name + " = " + (m.Groups[1].Value == "string" ? "\"" + value + "\"" : value) + ";");
+            }
+            return code;
+        }
+
+        // Fault: a request reaches its recipe, which then does nothing: a view named with its kind
+        // ("Level 1 floor plan"), an address that still carries its county, or a room name that
+        // several rooms share, where the question must be one that the pane follows up.
+        [Theory]
+        [InlineData("B2-04", "Placed \"Level 1\" on sheet A101", "sheetNumber=A101", "viewName=Level 1 floor plan")]
+        [InlineData("B4-23", "Opened \"Level 1\" (FloorPlan).", "viewName=Level 1 floor plan")]
+        [InlineData("D1-03", "Recorded \"12 Main St\" as the project address", "address=12 Main St in Cook County", "county=cook")]
+        [InlineData("B3-11", "Several rooms match \"Room\"; nothing was created. Which one of the rooms below should I use?", "roomName=Room")]
+        public void VaultScriptDoesWhatTheRequestAsks(string id, string message, params string[] values)
+        {
+            Exchange.Reset();
+            Document doc = Exchange.Model("Requests", 10);
+            using (var tx = new Transaction(doc, "sheet and rooms"))
+            {
+                tx.Start();
+                ViewSheet.Create(doc, ElementId.InvalidElementId);
+                Level level = (Level)doc.GetElement(doc.ActiveView.LevelId);
+                doc.Create.NewRoom(level, new UV(2, 2));
+                doc.Create.NewRoom(level, new UV(8, 2));
+                tx.Commit();
+            }
+            JObject result = Exchange.Run(Exchange.Open(doc), Script(id, values), id, "vault");
+            Assert.Contains(message, (string)result["message"]);
+        }
+
+        // Fault: a plan draws the walls that its cut plane cuts with cut lines, so a colour set on
+        // their projection lines alone shows no change there.
+        [Fact]
+        public void WallColourShowsInAPlan()
+        {
+            Exchange.Reset();
+            Document doc = Exchange.Model("Colour", 10);
+            JObject result = Exchange.Run(Exchange.Open(doc), Script("B2-31", "r=230", "g=60", "b=60"), "colour", "vault");
+            Assert.True((bool)result["success"], (string)result["message"]);
+            Color cut = doc.ActiveView.GetElementOverrides(new FilteredElementCollector(doc).OfClass(typeof(Wall)).FirstElement().Id).CutLineColor;
+            Assert.Equal(new byte[] { 230, 60, 60 }, new[] { cut.Red, cut.Green, cut.Blue });
+        }
+
         // Fault: ApplyParamValue fills a parameter only by rewriting its declaration; a parameter the
         // script does not declare, or declares with another type, is silently left out.
         [Fact]
@@ -85,8 +136,14 @@ namespace Dalnero.Tests
                         "double" => "\\bdouble\\s+" + name + "\\s*=\\s*-?[\\d.]+;",
                         _ => null
                     };
-                    if (declaration == null || !Regex.IsMatch(code, declaration))
+                    Match declared = declaration == null ? Match.Empty : Regex.Match(code, declaration);
+                    if (!declared.Success)
                         problems.Add(entry.Id + ": " + p.Type + " " + p.Name + " is not declared in " + entry.CsharpFile);
+                    // An answer that is no number leaves the declaration as it is, so a required
+                    // number keeps no usable default and the script's own check asks again.
+                    else if (p.Required && !declared.Value.StartsWith("string")
+                        && double.Parse(declared.Value.Split('=')[1].TrimEnd(';'), System.Globalization.CultureInfo.InvariantCulture) > 0)
+                        problems.Add(entry.Id + ": required " + p.Name + " has a default in " + entry.CsharpFile);
                 }
             }
             Assert.True(problems.Count == 0, string.Join("\n", problems));

@@ -1,7 +1,7 @@
 // B1-17 Change door width: gives the selected doors (all doors when nothing is selected) a door
 // type of the wanted width. A type of the same family with that width is reused, otherwise the
 // door's type is duplicated as e.g. 36" x 84", so doors that were not asked for keep their width.
-double widthInches = 36.0;
+double widthInches = 0.0;
 
 var details = new List<string>();
 var inv = System.Globalization.CultureInfo.InvariantCulture;

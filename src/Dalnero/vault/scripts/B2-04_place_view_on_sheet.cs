@@ -13,10 +13,25 @@ ViewSheet sheet = sheets.FirstOrDefault(s => string.Equals(s.SheetNumber, sheetN
 List<View> candidates = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>()
     .Where(v => !v.IsTemplate && !(v is ViewSheet)).ToList();
 string wantedView = viewName.Trim();
+Func<List<View>, string, View> find = (views, name) => views.FirstOrDefault(v => v.Name == name)
+    ?? views.FirstOrDefault(v => string.Equals(v.Name, name, StringComparison.OrdinalIgnoreCase))
+    ?? views.Where(v => v.Name.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0).OrderBy(v => v.Name.Length).FirstOrDefault();
+// "Level 1 floor plan": when no view has the whole name, the trailing kind is taken off and the
+// rest is looked for among the views of that kind.
+string kind = new[] { "floor plan", "ceiling plan", "plan", "elevation", "section", "view" }
+    .FirstOrDefault(k => wantedView.EndsWith(" " + k, StringComparison.OrdinalIgnoreCase));
+Func<View, bool> ofKind = v => kind switch
+{
+    "floor plan" => v.ViewType == ViewType.FloorPlan,
+    "ceiling plan" => v.ViewType == ViewType.CeilingPlan,
+    "plan" => v is ViewPlan,
+    "elevation" => v.ViewType == ViewType.Elevation,
+    "section" => v.ViewType == ViewType.Section,
+    _ => true
+};
 View view = wantedView.Length == 0 ? doc.ActiveView
-    : candidates.FirstOrDefault(v => v.Name == wantedView)
-      ?? candidates.FirstOrDefault(v => string.Equals(v.Name, wantedView, StringComparison.OrdinalIgnoreCase))
-      ?? candidates.Where(v => v.Name.IndexOf(wantedView, StringComparison.OrdinalIgnoreCase) >= 0).OrderBy(v => v.Name.Length).FirstOrDefault();
+    : find(candidates, wantedView)
+      ?? (kind == null ? null : find(candidates.Where(ofKind).ToList(), wantedView.Substring(0, wantedView.Length - kind.Length).Trim()));
 
 if (string.IsNullOrWhiteSpace(sheetNumber))
 {

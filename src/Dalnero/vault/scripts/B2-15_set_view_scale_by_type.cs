@@ -1,7 +1,7 @@
 // B2-15 Set view scale by view type: sets the scale (the N of 1:N, e.g. 96 for 1/8" = 1'-0") of
 // every view of one type, such as FloorPlan. Views whose template controls the scale are skipped.
 string viewType = "";
-int scaleValue = 96;
+int scaleValue = 0;
 
 var details = new List<string>();
 string cleaned = new string(viewType.Where(char.IsLetterOrDigit).ToArray());

@@ -34,7 +34,9 @@ if (wanted.Length == 0)
 else if (room == null)
 {
     details.AddRange((found.Count > 1 ? found : rooms).Select(rm => rm.Name).OrderBy(n => n).Take(30));
-    __result__ = new { success = false, message = found.Count > 1 ? "Several rooms match \"" + wanted + "\"; tell me which one." : "No placed room named \"" + wanted + "\" was found; nothing was created.", count = 0, details = details };
+    // Asked as "Which one ...?", so the pane asks for roomName again and re-runs with the answer.
+    __result__ = new { success = false, message = (found.Count > 1 ? "Several rooms match \"" + wanted + "\"; nothing was created." : "No placed room named \"" + wanted + "\" was found; nothing was created.")
+        + " Which one of the rooms below should I use?", count = 0, details = details };
 }
 else if (clashing.Count > 0)
 {

@@ -36,7 +36,8 @@ else
     if (field == null)
     {
         details.AddRange(available.Select(f => f.GetName(doc)).Distinct().OrderBy(n => n));
-        __result__ = new { success = false, message = "\"" + schedule.Name + "\" has no field named \"" + wantedField + "\"; nothing was changed. The fields it can show are listed below.", count = 0, details = details };
+        // Asked as "Which field ...?", so the pane asks for fieldName again and re-runs with the answer.
+        __result__ = new { success = false, message = "\"" + schedule.Name + "\" has no field named \"" + wantedField + "\"; nothing was changed. Which field of those listed below should I add?", count = 0, details = details };
     }
     else if (existing.Contains(field.GetName(doc)))
     {

@@ -5,7 +5,12 @@ string county = "";
 int radiusMeters = 300;
 
 var details = new List<string>();
+string countyText = county.Trim().Replace('_', ' ');
 string wanted = address.Trim();
+// "12 Main St in Cook County": the county is reported on its own, so it is taken off the address.
+if (countyText.Length > 0)
+    wanted = System.Text.RegularExpressions.Regex.Replace(wanted,
+        @"(?i)\s*(?:,|\bin\b)\s*" + System.Text.RegularExpressions.Regex.Escape(countyText) + @"\s+county$", "");
 if (wanted.Length == 0)
 {
     __result__ = new { success = false, message = "Tell me the site's street address.", count = 0, details = details };
@@ -21,7 +26,6 @@ else
     }
     List<Level> levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).ToList();
     SiteLocation site = doc.SiteLocation;
-    string countyText = county.Trim().Replace('_', ' ');
     details.Add("Project address: " + wanted + (before.Length > 0 && before != wanted ? " (was: " + before + ")" : ""));
     details.Add("Levels: " + levels.Count + (levels.Count > 0 ? " (" + string.Join(", ", levels.Select(l => l.Name)) + ")" : ""));
     if (site != null)
