@@ -6,10 +6,7 @@ using Autodesk.Revit.DB.Events;
 
 namespace Autodesk.Revit.ApplicationServices
 {
-    public class Application
-    {
-        public string VersionNumber => "2026";
-    }
+    public class Application { }
 
     public class ControlledApplication
     {
@@ -32,14 +29,7 @@ namespace Autodesk.Revit.DB.Events
 
 namespace Autodesk.Revit.Attributes
 {
-    public enum TransactionMode { Manual, ReadOnly }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public class TransactionAttribute : Attribute
-    {
-        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-        public TransactionMode Mode { get; }
-    }
+    public enum TransactionMode { }
 }
 
 namespace Autodesk.Revit.DB.Architecture
@@ -55,7 +45,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// A room (or space). As in Revit, Name reads "name number" (e.g. "Office 101"), while setting
     /// it, or reading the ROOM_NAME parameter, deals with the name alone. Made by
-    /// doc.Create.NewRoom; the stand-in has no boundaries, so Area stays 0.
+    /// doc.Create.NewRoom; the stand-in has no boundaries, so its Area parameter stays 0.
     /// </summary>
     public class SpatialElement : Element
     {
@@ -80,18 +70,15 @@ namespace Autodesk.Revit.DB
             get => LookupParameter("Number")?.AsString() ?? "";
             set => LookupParameter("Number")?.Set(value ?? "");
         }
-
-        public Level Level => Document?.GetElement(LevelId) as Level;
-        public double Area => LookupParameter("Area")?.AsDouble() ?? 0;
     }
 }
 
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing }
+    public enum StructuralType { NonStructural }
 }
 
 namespace Autodesk.Revit.DB.Analysis
 {
-    public enum AnalysisDisplayStyleType { Colored, Markers, Diagram }
+    public enum AnalysisDisplayStyleType { }
 }

@@ -158,7 +158,6 @@ namespace Autodesk.Revit.DB
         readonly string description;
         public FailureMessage(string description) { this.description = description; }
         public string GetDescriptionText() => description;
-        public ICollection<ElementId> GetFailingElements() => FailingElements.ToList();
         internal List<ElementId> FailingElements { get; set; } = new List<ElementId>();
     }
 
@@ -167,13 +166,7 @@ namespace Autodesk.Revit.DB
         readonly Document document;
         bool started;
 
-        public Transaction(Document document, string name)
-        {
-            this.document = document;
-            Name = name;
-        }
-
-        public string Name { get; }
+        public Transaction(Document document, string name) { this.document = document; }
 
         public TransactionStatus Start()
         {
@@ -201,14 +194,13 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
+    public enum TransactionStatus { Started, RolledBack, Committed }
 
     public class ElementId : IEquatable<ElementId>
     {
         public static readonly ElementId InvalidElementId = new ElementId(-1L);
 
         public ElementId(long id) { Value = id; }
-        public ElementId(BuiltInCategory category) { Value = (long)category; }
 
         public long Value { get; }
 

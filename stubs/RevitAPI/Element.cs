@@ -39,23 +39,7 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter parameter) =>
             parameters.Values.FirstOrDefault(p => p.BuiltIn == parameter);
 
-        public ElementId GetTypeId() => TypeId ?? ElementId.InvalidElementId;
         internal ElementId TypeId { get; set; }
-
-        /// <summary>Gives the element another type of the same kind; returns the element's id.</summary>
-        public ElementId ChangeTypeId(ElementId typeId)
-        {
-            Document?.RequireTransaction();
-            ElementType current = Document?.GetElement(GetTypeId()) as ElementType;
-            ElementType target = Document?.GetElement(typeId) as ElementType;
-            if (current == null || target == null || target.GetType() != current.GetType()
-                || target.BuiltInCategory != current.BuiltInCategory)
-                throw new ArgumentException("typeId is not a valid type for this element.", nameof(typeId));
-            SetType(target);
-            return Id;
-        }
-
-        internal virtual void SetType(ElementType type) => TypeId = type.Id;
 
         // Adds or returns the named parameter: how the stand-in's elements get their data.
         internal Parameter AddParameter(string name, StorageType storage, BuiltInParameter builtIn = BuiltInParameter.INVALID)
@@ -108,10 +92,7 @@ namespace Autodesk.Revit.DB
         internal Category(BuiltInCategory category) { BuiltInCategory = category; }
 
         public BuiltInCategory BuiltInCategory { get; }
-        public ElementId Id => new ElementId(BuiltInCategory);
         public string Name => CategoryNames.TryGetValue(BuiltInCategory, out string n) ? n : BuiltInCategory.ToString().Replace("OST_", "");
-
-        public static Category GetCategory(Document document, BuiltInCategory category) => new Category(category);
 
         static readonly Dictionary<BuiltInCategory, string> CategoryNames = new Dictionary<BuiltInCategory, string>
         {
@@ -178,7 +159,7 @@ namespace Autodesk.Revit.DB
         PROJECT_ADDRESS = -1006303,
     }
 
-    public enum StorageType { None, Integer, Double, String, ElementId }
+    public enum StorageType { Integer, Double, String }
 
     public class Definition
     {
@@ -211,8 +192,6 @@ namespace Autodesk.Revit.DB
 
         public string AsString() => StorageType == StorageType.String ? (string)value : null;
         public double AsDouble() => value is double d ? d : 0;
-        public int AsInteger() => value is int i ? i : 0;
-        public ElementId AsElementId() => value as ElementId ?? ElementId.InvalidElementId;
 
         /// <summary>Display text; lengths are shown in feet, Revit's internal unit.</summary>
         public string AsValueString() => value switch
@@ -225,7 +204,6 @@ namespace Autodesk.Revit.DB
         public bool Set(string text) => Assign(StorageType.String, text);
         public bool Set(double number) => Assign(StorageType.Double, number);
         public bool Set(int number) => Assign(StorageType.Integer, number);
-        public bool Set(ElementId id) => Assign(StorageType.ElementId, id);
 
         bool Assign(StorageType storage, object newValue)
         {
@@ -246,7 +224,6 @@ namespace Autodesk.Revit.DB
     {
         readonly List<Parameter> items;
         internal ParameterSet(IEnumerable<Parameter> items) { this.items = items.ToList(); }
-        public int Size => items.Count;
         public IEnumerator<Parameter> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -10,7 +10,7 @@ using System.Text;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ColorDepthType { BlackLine, GrayScale, Color }
+    public enum ColorDepthType { Color }
 
     public class PDFExportOptions
     {

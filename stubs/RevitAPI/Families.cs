@@ -3,7 +3,6 @@
 // family instances. There is no family file format: a new document already holds the families
 // listed in Content.cs, as a project made from Revit's template does. See the README.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
@@ -12,20 +11,14 @@ namespace Autodesk.Revit.DB
 {
     public class Family : Element
     {
-        readonly BuiltInCategory familyCategory;
-
         internal Family(string name, BuiltInCategory category)
         {
             Name = name;
-            familyCategory = category;
+            FamilyBuiltInCategory = category;
         }
 
         internal override bool IsDrawn => false;
-        internal BuiltInCategory FamilyBuiltInCategory => familyCategory;
-        public Category FamilyCategory => new Category(familyCategory);
-
-        public ISet<ElementId> GetFamilySymbolIds() =>
-            new HashSet<ElementId>(Document.AllElements.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id));
+        internal BuiltInCategory FamilyBuiltInCategory { get; }
     }
 
     /// <summary>A type of a loadable family, e.g. the 36" x 84" type of a door family.</summary>
@@ -67,7 +60,7 @@ namespace Autodesk.Revit.DB
         internal override BuiltInCategory BuiltInCategory => symbol.BuiltInCategory;
         public override string Name { get => symbol.Name; set { } }
 
-        /// <summary>The instance's type; setting it changes the type, as Element.ChangeTypeId does.</summary>
+        /// <summary>The instance's type; setting it changes the type and activates it.</summary>
         public FamilySymbol Symbol
         {
             get => symbol;
@@ -76,18 +69,10 @@ namespace Autodesk.Revit.DB
                 Document.RequireTransaction();
                 if (value == null || value.Document != Document || value.BuiltInCategory != symbol.BuiltInCategory)
                     throw new ArgumentException("The symbol is not of this instance's category.", nameof(value));
-                SetType(value);
+                symbol = value;
+                symbol.IsActive = true;
+                TypeId = value.Id;
             }
-        }
-
-        /// <summary>The wall (or other element) the instance is hosted by, or null.</summary>
-        public Element Host => OwnerId >= 0 ? Document.GetElement(new ElementId(OwnerId)) : null;
-
-        internal override void SetType(ElementType type)
-        {
-            symbol = (FamilySymbol)type;
-            symbol.IsActive = true;
-            TypeId = type.Id;
         }
     }
 }
@@ -120,20 +105,8 @@ namespace Autodesk.Revit.Creation
             return room;
         }
 
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType) =>
-            Place(location, symbol, null, null);
-
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType) =>
-            Place(location, symbol, null, level);
-
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, StructuralType structuralType) =>
-            Place(location, symbol, host, null);
-
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType) =>
-            Place(location, symbol, host, level);
-
-        // Doors and windows need a wall to host them; the instance stands on the given level, else the host's.
-        FamilyInstance Place(XYZ location, FamilySymbol symbol, Element host, Level level)
+        /// <summary>Doors and windows need a wall to host them; the instance stands on the host's level.</summary>
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, StructuralType structuralType)
         {
             if (location == null) throw new ArgumentNullException(nameof(location));
             if (symbol == null || symbol.Document != document) throw new ArgumentException("symbol is not a type of this document.", nameof(symbol));
@@ -144,7 +117,7 @@ namespace Autodesk.Revit.Creation
             var instance = new FamilyInstance(symbol)
             {
                 Location = new LocationPoint(location),
-                LevelId = level?.Id ?? host?.LevelId ?? ElementId.InvalidElementId,
+                LevelId = host?.LevelId ?? ElementId.InvalidElementId,
                 OwnerId = host?.Id.Value ?? -1,
             };
             document.Add(instance);

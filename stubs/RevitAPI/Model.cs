@@ -9,8 +9,6 @@ namespace Autodesk.Revit.DB
 {
     public class XYZ
     {
-        public static readonly XYZ Zero = new XYZ(0, 0, 0);
-
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public double X { get; }
@@ -128,7 +126,7 @@ namespace Autodesk.Revit.DB
 
         internal override BuiltInCategory BuiltInCategory => BuiltInCategory.OST_Views;
         public ViewType ViewType { get; internal set; }
-        public bool IsTemplate { get; internal set; }
+        public bool IsTemplate { get; }
 
         /// <summary>The stand-in's templates always control the view scale, so a view with a template refuses a new one.</summary>
         public int Scale
@@ -185,18 +183,6 @@ namespace Autodesk.Revit.DB
         public bool IsValidViewTemplate(ElementId templateId) =>
             !IsTemplate && !(this is ViewSheet) && Document?.GetElement(templateId) is View template
             && template.IsTemplate && template.ViewType == ViewType;
-
-        /// <summary>Makes a template from the view: same view type and scale, named after the view.</summary>
-        public View CreateViewTemplate()
-        {
-            if (IsTemplate || this is ViewSheet || this is ViewSchedule)
-                throw new InvalidOperationException("A view template cannot be made from this view.");
-            Document.RequireTransaction();
-            string name = Name;
-            for (int n = 2; Document.AllElements.OfType<View>().Any(v => v.IsTemplate && string.Equals(v.Name, name, StringComparison.OrdinalIgnoreCase)); n++)
-                name = Name + " " + n;
-            return Document.Add(new View { ViewType = ViewType, IsTemplate = true, scale = scale, LevelId = ElementId.InvalidElementId, Name = name });
-        }
 
         /// <summary>The view's extent on paper, in feet. The stand-in has no crop regions: a view is a 1-foot square.</summary>
         public virtual BoundingBoxUV Outline => new BoundingBoxUV(-0.5, -0.5, 0.5, 0.5);
@@ -273,14 +259,7 @@ namespace Autodesk.Revit.DB
             return this;
         }
 
-        public FilteredElementCollector WhereElementIsElementType()
-        {
-            query = query.Where(e => e.IsElementType);
-            return this;
-        }
-
         public IList<Element> ToElements() => query.ToList();
-        public ICollection<ElementId> ToElementIds() => query.Select(e => e.Id).ToList();
         public Element FirstElement() => query.FirstOrDefault();
         public int GetElementCount() => query.Count();
 
@@ -298,10 +277,10 @@ namespace Autodesk.Revit.DB
         public int PixelSize { get; set; }
     }
 
-    public enum ExportRange { CurrentView, VisibleRegionOfCurrentView, SetOfViews }
-    public enum ImageFileType { BMP, JPEGLossless, JPEGMedium, JPEGSmallest, PNG, TARGA, TIFF }
-    public enum ImageResolution { DPI_72, DPI_150, DPI_300, DPI_600 }
-    public enum ZoomFitType { FitToPage, Zoom }
+    public enum ExportRange { VisibleRegionOfCurrentView }
+    public enum ImageFileType { PNG }
+    public enum ImageResolution { DPI_150 }
+    public enum ZoomFitType { FitToPage }
 
     public class ProjectInfo : Element
     {

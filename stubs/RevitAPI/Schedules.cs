@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ScheduleFieldType { Instance, ElementType, Count, ViewBased, Formula, Percentage, Room, FromRoom, ToRoom }
+    public enum ScheduleFieldType { Instance, ElementType, Count }
 
     public class ViewSchedule : View
     {
@@ -22,29 +22,10 @@ namespace Autodesk.Revit.DB
 
         public ScheduleDefinition Definition { get; }
         public bool IsTitleblockRevisionSchedule => false;
-
-        /// <summary>Makes an empty schedule of walls, doors, windows or rooms, named like "Door Schedule".</summary>
-        public static ViewSchedule CreateSchedule(Document document, ElementId categoryId)
-        {
-            if (categoryId == null || !ScheduleDefinition.FieldsByCategory.ContainsKey((BuiltInCategory)categoryId.Value))
-                throw new ArgumentException("The stand-in schedules walls, doors, windows and rooms only.", nameof(categoryId));
-            string baseName = ScheduleDefinition.SingularNames[(BuiltInCategory)categoryId.Value] + " Schedule";
-            string name = baseName;
-            for (int n = 2; document.AllElements.OfType<ViewSchedule>().Any(s => s.Name == name); n++) name = baseName + " " + n;
-            return document.Add(new ViewSchedule(categoryId) { Name = name });
-        }
     }
 
     public class ScheduleDefinition
     {
-        internal static readonly Dictionary<BuiltInCategory, string> SingularNames = new Dictionary<BuiltInCategory, string>
-        {
-            [BuiltInCategory.OST_Walls] = "Wall",
-            [BuiltInCategory.OST_Doors] = "Door",
-            [BuiltInCategory.OST_Windows] = "Window",
-            [BuiltInCategory.OST_Rooms] = "Room",
-        };
-
         static readonly string[] FamilyFields = { "Family", "Type", "Family and Type", "Mark", "Comments", "Level", "Phase Created", "Phase Demolished" };
         static readonly string[] FamilyTypeFields = { "Type Mark", "Type Comments", "Description", "Manufacturer", "Model", "Cost", "Assembly Code", "Keynote" };
 
@@ -67,7 +48,6 @@ namespace Autodesk.Revit.DB
 
         readonly ViewSchedule schedule;
         readonly List<ScheduleField> fields = new List<ScheduleField>();
-        int nextFieldId;
 
         internal ScheduleDefinition(ViewSchedule schedule, ElementId categoryId)
         {
@@ -99,26 +79,13 @@ namespace Autodesk.Revit.DB
                 throw new ArgumentException("The field cannot be added to this schedule.", nameof(schedulableField));
             if (fields.Any(f => f.FieldType == schedulableField.FieldType && f.GetName() == schedulableField.Name))
                 throw new ArgumentException("The field is already in the schedule.", nameof(schedulableField));
-            var field = new ScheduleField(this, new ScheduleFieldId(nextFieldId++), schedulableField);
+            var field = new ScheduleField(schedulableField);
             fields.Add(field);
             return field;
         }
 
         public int GetFieldCount() => fields.Count;
         public ScheduleField GetField(int index) => fields[index];
-
-        public ScheduleField GetField(ScheduleFieldId fieldId) =>
-            fields.FirstOrDefault(f => f.FieldId.Equals(fieldId)) ?? throw new ArgumentException("fieldId is not a field of this schedule.", nameof(fieldId));
-
-        public IList<ScheduleFieldId> GetFieldOrder() => fields.Select(f => f.FieldId).ToList();
-
-        public void RemoveField(ScheduleFieldId fieldId)
-        {
-            schedule.Document.RequireTransaction();
-            fields.Remove(GetField(fieldId));
-        }
-
-        internal Document Document => schedule.Document;
 
         static ElementId ParameterIdOf(string name)
         {
@@ -161,44 +128,16 @@ namespace Autodesk.Revit.DB
     /// <summary>A column of a schedule.</summary>
     public class ScheduleField
     {
-        readonly ScheduleDefinition definition;
         readonly string name;
-        string columnHeading;
 
-        internal ScheduleField(ScheduleDefinition definition, ScheduleFieldId fieldId, SchedulableField source)
+        internal ScheduleField(SchedulableField source)
         {
-            this.definition = definition;
-            FieldId = fieldId;
             FieldType = source.FieldType;
-            ParameterId = source.ParameterId;
             name = source.Name;
-            columnHeading = source.Name;
         }
 
-        public ScheduleFieldId FieldId { get; }
         public ScheduleFieldType FieldType { get; }
-        public ElementId ParameterId { get; }
-        public int FieldIndex => definition.GetFieldOrder().IndexOf(FieldId);
 
         public string GetName() => name;
-
-        public string ColumnHeading
-        {
-            get => columnHeading;
-            set
-            {
-                definition.Document.RequireTransaction();
-                columnHeading = value ?? "";
-            }
-        }
-    }
-
-    public class ScheduleFieldId : IEquatable<ScheduleFieldId>
-    {
-        public ScheduleFieldId(int id) { IntegerValue = id; }
-        public int IntegerValue { get; }
-        public bool Equals(ScheduleFieldId other) => other is not null && other.IntegerValue == IntegerValue;
-        public override bool Equals(object obj) => Equals(obj as ScheduleFieldId);
-        public override int GetHashCode() => IntegerValue;
     }
 }

@@ -86,9 +86,6 @@ namespace Autodesk.Revit.DB
         public ISet<ElementId> GetAllPlacedViews() =>
             new HashSet<ElementId>(Viewports.Select(v => v.ViewId));
 
-        public ISet<ElementId> GetAllViewports() =>
-            new HashSet<ElementId>(Viewports.Select(v => v.Id));
-
         IEnumerable<Viewport> Viewports => Document.AllElements.OfType<Viewport>().Where(v => v.SheetId == Id);
 
         /// <summary>
@@ -112,13 +109,10 @@ namespace Autodesk.Revit.DB
     /// <summary>A view placed on a sheet. Deleting the view or the sheet deletes it.</summary>
     public class Viewport : Element
     {
-        XYZ boxCenter;
-
-        Viewport(ElementId sheetId, ElementId viewId, XYZ boxCenter)
+        Viewport(ElementId sheetId, ElementId viewId)
         {
             SheetId = sheetId;
             ViewId = viewId;
-            this.boxCenter = boxCenter;
             OwnerId = sheetId.Value;
             OwnerViewId = sheetId;
         }
@@ -128,14 +122,6 @@ namespace Autodesk.Revit.DB
 
         public ElementId SheetId { get; }
         public ElementId ViewId { get; }
-
-        public XYZ GetBoxCenter() => boxCenter;
-
-        public void SetBoxCenter(XYZ point)
-        {
-            Document.RequireTransaction();
-            boxCenter = point ?? throw new ArgumentNullException(nameof(point));
-        }
 
         /// <summary>
         /// True for a sheet and a view that is not a sheet, template or schedule, and is on no sheet
@@ -147,25 +133,22 @@ namespace Autodesk.Revit.DB
             && !(view is ViewSheet) && !(view is ViewSchedule) && !view.IsTemplate
             && (view.ViewType == ViewType.Legend || !document.AllElements.OfType<Viewport>().Any(v => v.ViewId == viewId));
 
-        /// <summary>Places the view on the sheet with its centre at the point, in sheet feet.</summary>
+        /// <summary>Places the view on the sheet with its centre at the point, in sheet feet; the stand-in does not keep the point.</summary>
         public static Viewport Create(Document document, ElementId viewSheetId, ElementId viewId, XYZ point)
         {
             if (point == null) throw new ArgumentNullException(nameof(point));
             if (!CanAddViewToSheet(document, viewSheetId, viewId))
                 throw new ArgumentException("The view cannot be added to the sheet.", nameof(viewId));
-            return document.Add(new Viewport(viewSheetId, viewId, point));
+            return document.Add(new Viewport(viewSheetId, viewId));
         }
     }
 
     /// <summary>A schedule placed on a sheet; a schedule may be on many sheets.</summary>
     public class ScheduleSheetInstance : Element
     {
-        XYZ point;
-
-        ScheduleSheetInstance(ElementId sheetId, ElementId scheduleId, XYZ origin)
+        ScheduleSheetInstance(ElementId sheetId, ElementId scheduleId)
         {
             ScheduleId = scheduleId;
-            point = origin;
             OwnerId = sheetId.Value;
             OwnerViewId = sheetId;
         }
@@ -174,23 +157,13 @@ namespace Autodesk.Revit.DB
 
         public ElementId ScheduleId { get; }
 
-        public XYZ Point
-        {
-            get => point;
-            set
-            {
-                Document.RequireTransaction();
-                point = value ?? throw new ArgumentNullException(nameof(value));
-            }
-        }
-
         public static ScheduleSheetInstance Create(Document document, ElementId viewSheetId, ElementId scheduleId, XYZ origin)
         {
             if (origin == null) throw new ArgumentNullException(nameof(origin));
             if (!(document.GetElement(viewSheetId) is ViewSheet)) throw new ArgumentException("viewSheetId is not a sheet.", nameof(viewSheetId));
             if (!(document.GetElement(scheduleId) is ViewSchedule schedule) || schedule.IsTemplate || schedule.IsTitleblockRevisionSchedule)
                 throw new ArgumentException("scheduleId is not a schedule that can be placed on a sheet.", nameof(scheduleId));
-            return document.Add(new ScheduleSheetInstance(viewSheetId, scheduleId, origin));
+            return document.Add(new ScheduleSheetInstance(viewSheetId, scheduleId));
         }
     }
 }

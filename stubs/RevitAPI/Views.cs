@@ -7,11 +7,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewFamily
-    {
-        Invalid, ThreeDimensional, Walkthrough, ImageView, Schedule, CostReport, Sheet, StructuralPlan,
-        FloorPlan, CeilingPlan, AreaPlan, Elevation, Section, Detail, Drafting, Legend
-    }
+    public enum ViewFamily { ThreeDimensional, FloorPlan, CeilingPlan, Elevation, Section, Drafting }
 
     /// <summary>A view type such as "Floor Plan" or "Interior Elevation"; a new document has the ones in Content.cs.</summary>
     public class ViewFamilyType : ElementType
@@ -47,7 +43,6 @@ namespace Autodesk.Revit.DB
 
         public int MaximumViewCount => 4;
         public int CurrentViewCount => Views.Count();
-        public bool HasElevations() => CurrentViewCount > 0;
 
         public ElementId GetViewId(int index) =>
             Views.FirstOrDefault(v => v.MarkerIndex == index)?.Id ?? ElementId.InvalidElementId;
@@ -114,13 +109,11 @@ namespace Autodesk.Revit.DB
             Red = red;
             Green = green;
             Blue = blue;
-            IsValid = true;
         }
 
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsValid { get; }
 
         /// <summary>The "no colour" value: an unset override colour.</summary>
         public static Color InvalidColorValue => new Color();
@@ -162,7 +155,7 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetCutForegroundPatternVisible(bool visible) { IsCutForegroundPatternVisible = visible; return this; }
     }
 
-    public enum FillPatternTarget { Drafting, Model }
+    public enum FillPatternTarget { Drafting }
 
     public class FillPattern
     {

@@ -12,7 +12,7 @@ using Autodesk.Revit.UI.Events;
 
 namespace Autodesk.Revit.UI
 {
-    public enum Result { Succeeded, Failed, Cancelled }
+    public enum Result { Succeeded }
 
     public interface IExternalApplication
     {
@@ -87,7 +87,7 @@ namespace Autodesk.Revit.UI
         public Guid Guid { get; }
     }
 
-    public enum DockPosition { Top, Left, Right, Bottom, Floating, Tabbed }
+    public enum DockPosition { Right }
 
     public class DockablePaneState
     {
