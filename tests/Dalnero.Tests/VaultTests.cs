@@ -30,8 +30,7 @@ namespace Dalnero.Tests
         [Fact]
         public void MorningBriefingReportsTheModelsCounts()
         {
-            VaultEntry entry = Entries().Single(e => e.Id == "A1-23");
-            string script = File.ReadAllText(Path.Combine(VaultFolder, entry.CsharpFile), Encoding.UTF8);
+            string script = Script("A1-23");
 
             Exchange.Reset();
             Document doc = Exchange.Model("Briefing", 20, 12);
