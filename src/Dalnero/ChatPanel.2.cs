@@ -37,7 +37,7 @@ namespace Dalnero
                     // double-quoted literal containing no quote. Backslashes are escaped before
                     // quotes, so an input of a"b becomes a\"b and stays a valid C# literal. If no
                     // declaration matches, the code comes back unchanged.
-                    return Regex.Replace(code, "\\bstring\\s+" + name + "\\s*=\\s*\"[^\"]*\";", $"string {param.Name} = \"{escaped}\";");
+                    return Regex.Replace(code, "\\bstring\\s+" + name + "\\s*=\\s*\"[^\"]*\";", $"string {param.Name} = \"{escaped.Replace("$", "$$")}\";");
                 case "int":
                     // Anything that is not a plain optional-minus integer leaves the script
                     // untouched, so "12.5" or "twelve" never reaches an int declaration.
@@ -330,7 +330,13 @@ namespace Dalnero
                 AddMessage("tool", "⚠\uFE0F Nothing to save: run a workflow first, then save it.");
                 return;
             }
-            List<SavedScript> scripts = LoadSavedScripts();
+            List<SavedScript> scripts;
+            try {
+                scripts = LoadSavedScripts(true);
+            } catch (Exception ex) {
+                AddMessage("tool", "⚠\uFE0F Failed to save: " + ex.Message);
+                return;
+            }
             string title = SuggestWorkflowTitle();
             // The local time stamp doubles as the title suffix; the sequence number comes from the
             // count before adding, so deleting entries can repeat a number.
@@ -338,8 +344,8 @@ namespace Dalnero
             scripts.Add(new SavedScript { Name = $"Workflow {scripts.Count + 1}: {savedAt}", Title = title, SavedAt = savedAt, Code = LastWorkflowCode });
             try {
                 Directory.CreateDirectory(IdlingScriptRunner.ExchangeFolder);
-                // The whole list is rewritten each save; an unreadable file loads as empty, so
-                // saving then replaces its contents.
+                // The whole list is rewritten each save; an unreadable file stops the save above,
+                // so its workflows are not replaced.
                 File.WriteAllText(SavedScriptsPath, JsonConvert.SerializeObject(scripts, Newtonsoft.Json.Formatting.Indented), Encoding.UTF8);
                 AddMessage("tool", "💾 Workflow saved: \"" + title + "\".");
             } catch (Exception ex) {
@@ -390,12 +396,12 @@ namespace Dalnero
             ShowPlaybookAsync();
         }
 
-        private static List<SavedScript> LoadSavedScripts() {
+        private static List<SavedScript> LoadSavedScripts(bool throwOnError = false) {
             try {
                 if (!File.Exists(SavedScriptsPath)) return new List<SavedScript>();
                 string json = File.ReadAllText(SavedScriptsPath, Encoding.UTF8);
                 return JsonConvert.DeserializeObject<List<SavedScript>>(json) ?? new List<SavedScript>();
-            } catch {
+            } catch when (!throwOnError) {
                 return new List<SavedScript>();
             }
         }

@@ -101,8 +101,8 @@ namespace Dalnero
 
         void EnsureSuggestions()
         {
-            // The flag is set before building, so the chips are added at most once per panel
-            // instance, even if this is called again.
+            // The flag is set before building, so the chips are added at most once until a send,
+            // a vault result or New chat clears it, even if this is called again.
             if (isStartupDone) return;
             isStartupDone = true;
             var proposals = BuildSuggestions();

@@ -149,9 +149,9 @@ namespace Dalnero
             "      tx.Commit(); }\n" +
             "  }\n" +
             "  // Hide entire category in view:\n" +
-            "  using var tx2 = new Transaction(__revit_doc__, \"Hide Category\"); tx2.Start();\n" +
+            "  using (Transaction tx2 = new Transaction(__revit_doc__, \"Hide Category\")) { tx2.Start();\n" +
             "  doc.ActiveView.SetCategoryHidden(new ElementId(BuiltInCategory.OST_Planting), true);\n" +
-            "  tx2.Commit();\n" +
+            "  tx2.Commit(); }\n" +
             "  // IMPORTANT: If hiding by category doesn't work, collect and hide individual elements.\n" +
             "  // Some elements may be in unexpected categories — always check OST_GenericModel too.\n\n" +
             "▸ VIEW OPERATIONS:\n" +

@@ -476,21 +476,22 @@ namespace Dalnero
 
             internal void DeleteScript()
             {
-                // Reloads from disk and removes by position. Index is checked against the current
-                // count, so an out-of-range delete is ignored. The deleted label comes from the
-                // captured Script, not the removed item. Write failures are silent, and the
-                // confirmation message is skipped.
+                // Reloads from disk and removes the entry that matches the captured Script, so an
+                // earlier delete from the same list does not shift it; one no longer on disk is
+                // ignored. A write failure is reported instead of the confirmation message.
                 List<SavedScript> scripts = LoadSavedScripts();
-                if (Index < scripts.Count)
+                int at = scripts.FindIndex(s => s.Name == Script.Name && s.SavedAt == Script.SavedAt && s.Code == Script.Code);
+                if (at >= 0)
                 {
-                    scripts.RemoveAt(Index);
+                    scripts.RemoveAt(at);
                     try
                     {
                         File.WriteAllText(SavedScriptsPath, JsonConvert.SerializeObject(scripts, Formatting.Indented), Encoding.UTF8);
                         Context.Panel.AddMessage("tool", "🗑 Deleted: " + FormatSavedLabel(Script));
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        Context.Panel.AddMessage("tool", "⚠\uFE0F Failed to delete: " + ex.Message);
                     }
                 }
             }

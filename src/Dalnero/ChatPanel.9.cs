@@ -61,29 +61,30 @@ namespace Dalnero
                 this.ChatHistory.RemoveAll(context.IsVisibleMessage);
             }
             this.ChatHistory.Add(new ChatMessage { Role = "user", content = context.Prompt, Command = this.currentCommandId });
-            // Pending-reply handlers run in a fixed order and the first one that accepts the text
-            // ends the request; a reply such as "no" must reach the destructive or gate handler
-            // before it can be read as a clarification or a new prompt.
-            if (this.ResolveDestructiveReply(context.Prompt)
-                || this.ResolvePdfImportReply(context.Prompt)
-                || this.ResolveGateReply(context.Prompt)
-                || this.TryHandleClarifyReply(context.Prompt)
-                || await this.ValidateScriptAsync(context.Prompt))
-            {
-                this.StopThinking();
-                this.SendButton.IsEnabled = true;
-                this.ChatScroller.ScrollToBottom();
-                return;
-            }
-            if (LooksLikePdfRequest(context.Prompt))
-            {
-                this.StopThinking();
-                this.SendButton.IsEnabled = true;
-                this.OnPickPdfClick(null, null);
-                return;
-            }
             try
             {
+                // Pending-reply handlers run in a fixed order and the first one that accepts the
+                // text ends the request; a reply such as "no" must reach the destructive or gate
+                // handler before it can be read as a clarification or a new prompt. They are inside
+                // the try, so a failed model call while answering a question is reported too.
+                if (this.ResolveDestructiveReply(context.Prompt)
+                    || this.ResolvePdfImportReply(context.Prompt)
+                    || this.ResolveGateReply(context.Prompt)
+                    || this.TryHandleClarifyReply(context.Prompt)
+                    || await this.ValidateScriptAsync(context.Prompt))
+                {
+                    this.StopThinking();
+                    this.SendButton.IsEnabled = true;
+                    this.ChatScroller.ScrollToBottom();
+                    return;
+                }
+                if (LooksLikePdfRequest(context.Prompt))
+                {
+                    this.StopThinking();
+                    this.SendButton.IsEnabled = true;
+                    this.OnPickPdfClick(null, null);
+                    return;
+                }
                 var deferred = new DeferredPromptAction();
                 deferred.Context = context;
                 deferred.Prompt = this.RouteUserMessage(deferred.Context.Prompt);
@@ -165,7 +166,7 @@ namespace Dalnero
             this.InputBox.Clear();
             this.SendButton.IsEnabled = false;
             this.StartThinking("Dalnero is thinking");
-            // Cleared on every send so later code treats the panel as past its startup state.
+            // Cleared on every send so EnsureSuggestions offers the chips again after the reply.
             this.isStartupDone = false;
             if (!this.suppressNotices)
             {
@@ -248,9 +249,12 @@ namespace Dalnero
                 return;
             }
             // A compound action still open pauses the queue; the index is not advanced, so the
-            // same step runs when ContinueAsync is called again.
+            // same step runs when ContinueAsync is called again. Sending is enabled again, so an
+            // open question can be answered and a cancelled wait does not leave the pane locked.
             if (this.IsCompoundBusy)
             {
+                this.StopThinking();
+                this.SendButton.IsEnabled = true;
                 return;
             }
             this.isStepRunning = true;

@@ -158,15 +158,16 @@ namespace Dalnero
                     // Bare feet are also returned in inches, so "8 ft" yields "96.0000"; the (?!')
                     // lookahead keeps a doubled apostrophe (inch mark) from being read as feet.
                     if (m.Success) { double f = double.Parse(m.Groups[1].Value, inv) * 12; normalized = f.ToString("F4", inv); return true; }
-                    // Fractions: 1/8 inch, 3/16".
-                    m = Regex.Match(userText, @"\b(\d+)\s*/\s*(\d+)\b\s*(?:""|''|\s*inch(?:es)?\b|\s*in\b)?", RegexOptions.IgnoreCase);
+                    // Fractions: 1/8 inch, 3/16", and mixed numbers such as 5 1/2" or 5-1/2".
+                    m = Regex.Match(userText, @"\b(?:(\d+)[\s-]+)?(\d+)\s*/\s*(\d+)\b\s*(?:""|''|\s*inch(?:es)?\b|\s*in\b)?", RegexOptions.IgnoreCase);
                     if (m.Success)
                     {
-                        double den = double.Parse(m.Groups[2].Value, inv);
+                        double den = double.Parse(m.Groups[3].Value, inv);
                         // Unlike the other branches here, a fraction is returned as the plain
-                        // quotient, so "1/8" yields "0.1250"; a zero denominator falls through to
-                        // the inch pattern instead of dividing by zero.
-                        if (den > 0) { double feet = double.Parse(m.Groups[1].Value, inv) / den; normalized = feet.ToString("F4", inv); return true; }
+                        // quotient plus any whole inches before it, so "1/8" yields "0.1250" and
+                        // "5 1/2" yields "5.5000"; a zero denominator falls through to the inch
+                        // pattern instead of dividing by zero.
+                        if (den > 0) { double feet = (m.Groups[1].Success ? double.Parse(m.Groups[1].Value, inv) : 0) + double.Parse(m.Groups[2].Value, inv) / den; normalized = feet.ToString("F4", inv); return true; }
                     }
                     // Inches: "6"", "9in", "6 inches"
                     m = Regex.Match(userText, @"\b(\d+(?:\.\d+)?)\s*(?:""|''|inch(?:es)?\b|in\b)", RegexOptions.IgnoreCase);
@@ -221,11 +222,12 @@ namespace Dalnero
             if (pn == "scalevalue")
             {
                 var inv = System.Globalization.CultureInfo.InvariantCulture;
-                // "1/8 inch = 1 foot" → 1:96 (N = 12 * den / num).
-                var m = Regex.Match(userText, @"\b(\d+)\s*/\s*(\d+)\s*(?:""|''|\s*inch(?:es)?\b)?", RegexOptions.IgnoreCase);
+                // "1/8 inch = 1 foot" → 1:96 (N = 12 * den / num); a whole number before the
+                // fraction adds whole * den to num, so "1 1/2 inch = 1 foot" → 1:8.
+                var m = Regex.Match(userText, @"\b(?:(\d+)[\s-]+)?(\d+)\s*/\s*(\d+)\s*(?:""|''|\s*inch(?:es)?\b)?", RegexOptions.IgnoreCase);
                 if (m.Success)
                 {
-                    double num = double.Parse(m.Groups[1].Value, inv), den = double.Parse(m.Groups[2].Value, inv);
+                    double den = double.Parse(m.Groups[3].Value, inv), num = double.Parse(m.Groups[2].Value, inv) + (m.Groups[1].Success ? double.Parse(m.Groups[1].Value, inv) * den : 0);
                     if (num > 0 && den > 0)
                     {
                         // N = 12 * den / num rounded to the nearest integer: "1/8 inch = 1 foot"
@@ -364,9 +366,10 @@ namespace Dalnero
             normalized = "";
             string pn = Regex.Replace(p.Name ?? "", "[^A-Za-z0-9]", "").ToLowerInvariant();
             if (pn != "findtext" && pn != "replacetext") return false;
-            // Straight, curly and single quotes are all accepted as delimiters; only the first two
-            // quoted spans are used, as find then replace.
-            var quoted = Regex.Matches(userText, @"[""“”']([^""“”']+)[""“”']");
+            // Straight, curly and single quotes are all accepted as delimiters, and an apostrophe
+            // inside double quotes is kept; only the first two quoted spans are used, as find then
+            // replace.
+            var quoted = Regex.Matches(userText, @"[""“”](?<q>[^""“”]+)[""“”]|'(?<q>[^']+)'");
             if (quoted.Count >= 2)
             {
                 string find = NormalizeQuotedText(quoted[0].Groups[1].Value);
@@ -410,7 +413,7 @@ namespace Dalnero
             string prefix = @"(?:title\s*block\s+|sheet\s+(?!name\b))?";
             string name = null;
             string value = null;
-            var quoted = Regex.Matches(userText, @"[""“”']([^""“”']+)[""“”']");
+            var quoted = Regex.Matches(userText, @"[""“”](?<q>[^""“”]+)[""“”]|'(?<q>[^']+)'");
             if (quoted.Count >= 2)
             {
                 name = quoted[0].Groups[1].Value;
@@ -443,13 +446,13 @@ namespace Dalnero
             if (name == null || value == null) return false;
 
             // A second instruction chained onto the value is kept for later.
-            var next = Regex.Match(value, @"\s+(?:change|set|update|make)\s+(?:the\s+)?(?:title\s*block|titleblock|sheet\s+(?!name\b)|project\s+(?:number|name|issue)|drawn\s+by|checked\s+by|client\s+name)\b", RegexOptions.IgnoreCase);
+            var next = Regex.Match(value, @"[\s,]+(?:(?:and|then)\s+)?((?:change|set|update|make)\s+(?:the\s+)?(?:title\s*block|titleblock|sheet\s+(?!name\b)|project\s+(?:number|name|issue)|drawn\s+by|checked\s+by|client\s+name)\b)", RegexOptions.IgnoreCase);
             if (next.Success)
             {
-                // A chained instruction ("... to JD set checked by to MK") is stored in
-                // PendingInput and cut from this value so only the first assignment is applied
-                // here.
-                PendingInput = value.Substring(next.Index).Trim();
+                // A chained instruction ("... to JD set checked by to MK", or "... to JD and set
+                // checked by to MK") is stored in PendingInput and cut from this value, with the
+                // "and" between them, so only the first assignment is applied here.
+                PendingInput = value.Substring(next.Groups[1].Index).Trim();
                 value = value.Substring(0, next.Index);
             }
             name = CleanTargetText(name);
@@ -506,7 +509,7 @@ namespace Dalnero
             {
                 // Only 2 to 4 digit radii are taken, so values below 10 m or above 9999 m are
                 // ignored.
-                var m = Regex.Match(userText, @"(\d{2,4})\s*(?:m|meters|metres)\b", RegexOptions.IgnoreCase);
+                var m = Regex.Match(userText, @"\b(\d{2,4})\s*(?:m|meters|metres)\b", RegexOptions.IgnoreCase);
                 if (!m.Success) return false;
                 normalized = m.Groups[1].Value;
                 return true;
