@@ -513,16 +513,16 @@ namespace Dalnero
 
         void ShowThinking()
         {
-            // The clear button is shown only while the indicator runs; HideThinking collapses it
+            // The cancel button is shown only while the indicator runs; HideThinking collapses it
             // again.
             StartThinking("Dalnero is thinking");
-            ClearButton.Visibility = Visibility.Visible;
+            CancelButton.Visibility = Visibility.Visible;
         }
 
         void HideThinking()
         {
             StopThinking();
-            ClearButton.Visibility = Visibility.Collapsed;
+            CancelButton.Visibility = Visibility.Collapsed;
             // Scrolls after the indicator is stopped, so the view lands on the last real message
             // rather than on the indicator's space.
             ChatScroller.ScrollToBottom();

@@ -103,7 +103,7 @@ namespace Dalnero
                     // Revit refused the raise: take the pending script back
                     // and tell the user to finish the current command first.
                     HideAnalyzing();
-                    ClearButton.Visibility = Visibility.Collapsed;
+                    CancelButton.Visibility = Visibility.Collapsed;
                     try
                     {
                         // The pending script is removed so Revit cannot pick it up later, after
@@ -135,7 +135,7 @@ namespace Dalnero
             if (attemptCount == 0)
                 ShowAnalyzing();
 
-            ClearButton.Visibility = Visibility.Visible;
+            CancelButton.Visibility = Visibility.Visible;
             StartHeartbeat();
         }
 
@@ -169,7 +169,7 @@ namespace Dalnero
             hasScriptOutput = false;
             cancelledRequest = null;
             HideAnalyzing();
-            ClearButton.Visibility = Visibility.Collapsed;
+            CancelButton.Visibility = Visibility.Collapsed;
             try
             {
                 if (File.Exists(IdlingScriptRunner.PendingFile)) File.Delete(IdlingScriptRunner.PendingFile);

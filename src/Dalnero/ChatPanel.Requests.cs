@@ -41,7 +41,7 @@ namespace Dalnero
             {
                 this.StopThinking();
                 this.AddMessage("assistant", "Still working on the last one. Press Cancel to stop it, then send that again.");
-                this.SendButton.IsEnabled = true;
+                this.AttachButton.IsEnabled = true;
                 this.ChatScroller.ScrollToBottom();
                 return;
             }
@@ -74,14 +74,14 @@ namespace Dalnero
                     || await this.ValidateScriptAsync(context.Prompt))
                 {
                     this.StopThinking();
-                    this.SendButton.IsEnabled = true;
+                    this.AttachButton.IsEnabled = true;
                     this.ChatScroller.ScrollToBottom();
                     return;
                 }
                 if (LooksLikePdfRequest(context.Prompt))
                 {
                     this.StopThinking();
-                    this.SendButton.IsEnabled = true;
+                    this.AttachButton.IsEnabled = true;
                     this.OnPickPdfClick(null, null);
                     return;
                 }
@@ -102,7 +102,7 @@ namespace Dalnero
                     });
                     return;
                 }
-                // Several matches become one button per entry plus "Neither"; the send button
+                // Several matches become one button per entry plus "Neither"; the attach button
                 // stays disabled until a reply arrives.
                 if (this.GatedEntries.Count > 1)
                 {
@@ -149,12 +149,12 @@ namespace Dalnero
         }
 
         /// <summary>
-        /// Entry point for the send button and suggestion buttons; a disabled send button means a
+        /// Entry point for the send button and suggestion buttons; a disabled attach button means a
         /// request is already in flight, so the call does nothing.
         /// </summary>
         private async Task ProcessQueueAsync()
         {
-            if (!this.SendButton.IsEnabled)
+            if (!this.AttachButton.IsEnabled)
             {
                 return;
             }
@@ -164,7 +164,7 @@ namespace Dalnero
                 return;
             }
             this.InputBox.Clear();
-            this.SendButton.IsEnabled = false;
+            this.AttachButton.IsEnabled = false;
             this.StartThinking("Dalnero is thinking");
             // Cleared on every send so EnsureSuggestions offers the chips again after the reply.
             this.isStartupDone = false;
@@ -245,7 +245,7 @@ namespace Dalnero
                 {
                     this.AddMessage("status", System.FormattableString.Invariant($"\u2713 All {completedCount} done"));
                 }
-                this.SendButton.IsEnabled = true;
+                this.AttachButton.IsEnabled = true;
                 return;
             }
             // A compound action still open pauses the queue; the index is not advanced, so the
@@ -254,7 +254,7 @@ namespace Dalnero
             if (this.IsCompoundBusy)
             {
                 this.StopThinking();
-                this.SendButton.IsEnabled = true;
+                this.AttachButton.IsEnabled = true;
                 return;
             }
             this.isStepRunning = true;

@@ -223,12 +223,12 @@ namespace Dalnero
             // Header
             LogoImage = new System.Windows.Controls.Image();
             HeaderText = new TextBlock { Text = "Dalnero" };
-            NewChatButton = new Button { Content = "☁ Cloud" };
-            NewChatButton.Click += OnModeToggled;
+            ModeButton = new Button { Content = "☁ Cloud" };
+            ModeButton.Click += OnModeToggled;
             var header = new StackPanel { Orientation = Orientation.Horizontal };
             header.Children.Add(LogoImage);
             header.Children.Add(HeaderText);
-            header.Children.Add(NewChatButton);
+            header.Children.Add(ModeButton);
 
             // Tool buttons
             var tools = ToolsPanel = new System.Windows.Controls.WrapPanel();
@@ -264,19 +264,19 @@ namespace Dalnero
             inputGrid.Children.Add(InputBox);
             inputGrid.Children.Add(InputBorder);
 
-            SendButton = new Button { Content = "📎 PDF" };
-            SendButton.Click += OnAttachClicked;
-            ClearButton = new Button { Content = "Cancel", Visibility = Visibility.Collapsed };
-            ClearButton.Click += OnCancelClicked;
-            CancelButton = new Button { Content = "New chat" };
-            CancelButton.Click += OnClearClicked;
-            SettingsButton = new Button { Content = "Send" };
-            SettingsButton.Click += OnSendClicked3;
+            AttachButton = new Button { Content = "📎 PDF" };
+            AttachButton.Click += OnAttachClicked;
+            CancelButton = new Button { Content = "Cancel", Visibility = Visibility.Collapsed };
+            CancelButton.Click += OnCancelClicked;
+            NewChatButton = new Button { Content = "New chat" };
+            NewChatButton.Click += OnClearClicked;
+            SendButton = new Button { Content = "Send" };
+            SendButton.Click += OnSendClicked;
             var inputButtons = new StackPanel { Orientation = Orientation.Horizontal };
-            inputButtons.Children.Add(SendButton);
-            inputButtons.Children.Add(ClearButton);
+            inputButtons.Children.Add(AttachButton);
             inputButtons.Children.Add(CancelButton);
-            inputButtons.Children.Add(SettingsButton);
+            inputButtons.Children.Add(NewChatButton);
+            inputButtons.Children.Add(SendButton);
 
             StatusText = new TextBlock();
 

@@ -22,16 +22,16 @@ namespace Dalnero
         // ---------- Controls (built in InitializeComponent) ----------
         System.Windows.Controls.Image LogoImage;
         TextBlock HeaderText;
-        Button NewChatButton;
+        Button ModeButton;
         StackPanel MessageStack;
         ScrollViewer ChatScroller;
         TextBlock PlaceholderText;
         TextBox InputBox;
         Border InputBorder;
-        Button SendButton;
-        Button ClearButton;
+        Button AttachButton;
         Button CancelButton;
-        Button SettingsButton;
+        Button NewChatButton;
+        Button SendButton;
         TextBlock StatusText;
         System.Windows.Controls.Image AvatarImage;
         TextBox PromptBox;
@@ -208,7 +208,7 @@ namespace Dalnero
 
         void SetSessionEnabled(bool enabled)
         {
-            foreach (UIElement control in new UIElement[] { InputBox, SettingsButton, SendButton, CancelButton, ToolsPanel })
+            foreach (UIElement control in new UIElement[] { InputBox, SendButton, AttachButton, NewChatButton, ToolsPanel })
                 control.IsEnabled = enabled;
         }
 
@@ -252,13 +252,11 @@ namespace Dalnero
         void OnModeToggled(object sender, RoutedEventArgs e)
         {
             CloudModeEnabled = !CloudModeEnabled;
-            NewChatButton.Content = CloudModeEnabled ? "☁ Cloud" : "🖥 Local";
+            ModeButton.Content = CloudModeEnabled ? "☁ Cloud" : "🖥 Local";
             AddMessage("status", CloudModeEnabled ? "Using Dalnero cloud AI." : "Using the local model (" + LocalModelId + ").");
         }
 
         void OnAttachClicked(object sender, RoutedEventArgs e) => OnPickPdfClick(sender, e);
-
-        void OnSendClicked3(object sender, RoutedEventArgs e) => OnSendClicked(sender, e);
 
         void OnClearClicked(object sender, RoutedEventArgs e)
         {
@@ -492,7 +490,7 @@ namespace Dalnero
         async Task HandleScriptResultAsync(JObject result)
         {
             HideAnalyzing();
-            ClearButton.Visibility = Visibility.Collapsed;
+            CancelButton.Visibility = Visibility.Collapsed;
             lastCommandText = null;
             cancelRequested = false;
             string source = (string)result["source"];
@@ -583,7 +581,7 @@ namespace Dalnero
             {
                 HideThinking();
                 // A corrected or follow-up script that the answer raised is still waited for.
-                if (lastCommandText != null) ClearButton.Visibility = Visibility.Visible;
+                if (lastCommandText != null) CancelButton.Visibility = Visibility.Visible;
             }
         }
 
@@ -660,7 +658,7 @@ namespace Dalnero
             internal void OnRefreshDone()
             {
                 Panel.StopThinking();
-                Panel.SendButton.IsEnabled = true;
+                Panel.AttachButton.IsEnabled = true;
                 Panel.ChatScroller.ScrollToBottom();
             }
         }
