@@ -54,7 +54,7 @@ namespace Dalnero
                 // from the user and there is pending data. Earlier turns always go as plain text.
                 bool attachImage = i == recent.Count - 1
                     && msg.Role == "user"
-                    && lastAssistantText != null;
+                    && pendingScreenshot != null;
 
                 if (attachImage)
                 {
@@ -70,7 +70,7 @@ namespace Dalnero
                                 {
                                     type = "base64",
                                     media_type = "image/png",
-                                    data = lastAssistantText
+                                    data = pendingScreenshot
                                 }
                             },
                             new { type = "text", text = msg.content }
@@ -78,7 +78,7 @@ namespace Dalnero
                     });
                     // Clearing the value makes the image go out in one request only. Later calls
                     // send the same turn as text alone.
-                    lastAssistantText = null;
+                    pendingScreenshot = null;
                 }
                 else
                 {

@@ -145,12 +145,12 @@ namespace Dalnero
                     {
                         // A script that matches a delete intent is parked in
                         // pendingDestructiveScript and waits for the yes/no buttons. Every other
-                        // script starts straight away. The prompt is kept in lastReplyText so the
-                        // confirmation can be tied back to the request.
+                        // script starts straight away. The prompt is kept in pendingDestructiveRequest so
+                        // the confirmation can be tied back to the request.
                         if (MatchesActionIntent(UserText, script))
                         {
                             Panel.pendingDestructiveScript = script;
-                            Panel.lastReplyText = UserText;
+                            Panel.pendingDestructiveRequest = UserText;
                             LogRoutingEvent(UserText, 0, null, "GATED-DESTRUCTIVE");
                             Panel.AddMessage("assistant", "This will delete elements from the model. Run it? Undo (Ctrl+Z) will restore them.");
                             Panel.AddSuggestionButtons(new List<(string, string)> { ("Yes, run it", "yes"), ("No", "no") });
@@ -233,7 +233,7 @@ namespace Dalnero
                             if (MatchesActionIntent(Panel.lastPrompt, script))
                             {
                                 Panel.pendingDestructiveScript = script;
-                                Panel.lastReplyText = Panel.lastPrompt;
+                                Panel.pendingDestructiveRequest = Panel.lastPrompt;
                                 LogRoutingEvent(Panel.lastPrompt, 0, null, "GATED-DESTRUCTIVE");
                                 Panel.AddMessage("assistant", "This will delete elements from the model. Run it? Undo (Ctrl+Z) will restore them.");
                                 Panel.AddSuggestionButtons(new List<(string, string)> { ("Yes, run it", "yes"), ("No", "no") });
@@ -368,10 +368,10 @@ namespace Dalnero
                         || Panel.GatedEntries.Count > 0
                         || !string.IsNullOrEmpty(Panel.PendingClarifyEntry)
                         || Panel.lastCommandKey != null;
-                    // A pending PDF import is offered only when no summary exists, nothing is
+                    // A pending PDF import is offered only when none is waiting already, nothing is
                     // running and no confirmation, gated entry, clarification or stuck reply is
                     // waiting. This keeps the offer from interrupting an open decision.
-                    if (Panel.lastSummary == null && !busy && !pending && File.Exists(PdfImportResultPath))
+                    if (Panel.pendingPdfScript == null && !busy && !pending && File.Exists(PdfImportResultPath))
                         Panel.OfferPendingPdfImport();
                 }
                 catch (Exception)
@@ -398,7 +398,7 @@ namespace Dalnero
                     try
                     {
                         byte[] imageBytes = File.ReadAllBytes(screenshotPath);
-                        Panel.lastAssistantText = Convert.ToBase64String(imageBytes);
+                        Panel.pendingScreenshot = Convert.ToBase64String(imageBytes);
                         File.Delete(screenshotPath);
                         Panel.suppressNotices = true;
                         Panel.InputBox.Text = "Here is a screenshot of my current Revit view. Describe what you see, identify any issues, and suggest improvements.";

@@ -166,8 +166,8 @@ namespace Dalnero
         void StopRaise(string reason = "STOP")
         {
             pollTimer?.Stop();
-            hasScriptOutput = false;
-            cancelledRequest = null;
+            pdfImportRunning = false;
+            confirmedPdfCreatedUtc = null;
             HideAnalyzing();
             CancelButton.Visibility = Visibility.Collapsed;
             try
@@ -189,11 +189,11 @@ namespace Dalnero
         {
             cancelRequested = true;
             consecutiveEmpty = 0;
-            // hasScriptOutput is read before StopRaise, because StopRaise resets it to false.
-            bool hadOutput = hasScriptOutput;
+            // pdfImportRunning is read before StopRaise, because StopRaise resets it to false.
+            bool wasImporting = pdfImportRunning;
             StopRaise("CANCEL");
             string message = "🚫 Cancelled.";
-            if (hadOutput)
+            if (wasImporting)
                 message += " Revit may already be building the walls; check the model before importing the same PDF again (Undo removes them).";
             AddMessage("tool", message);
         }

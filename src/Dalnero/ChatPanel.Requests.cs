@@ -45,11 +45,11 @@ namespace Dalnero
                 this.ChatScroller.ScrollToBottom();
                 return;
             }
-            // Any open confirmation, pending destructive script, step summary, gate choice or
-            // clarification means this text answers an earlier question, so it stays in the same
+            // Any open confirmation, pending destructive script, PDF import question, gate choice
+            // or clarification means this text answers an earlier question, so it stays in the same
             // command and old history is kept.
             var isBusy = !(this.pendingDestructiveScript == null
-                    && this.lastSummary == null
+                    && this.pendingPdfScript == null
                     && this.GatedEntries.Count <= 0
                     && string.IsNullOrEmpty(this.PendingClarifyEntry))
                 || this.lastCommandKey != null;
@@ -178,7 +178,7 @@ namespace Dalnero
             // text is sent whole as that reply instead of being split into steps.
             var hasPending = !(this.GatedEntries.Count <= 0
                     && this.pendingDestructiveScript == null
-                    && this.lastSummary == null
+                    && this.pendingPdfScript == null
                     && string.IsNullOrEmpty(this.PendingClarifyEntry))
                 || this.lastCommandKey != null;
             if (!hasPending)

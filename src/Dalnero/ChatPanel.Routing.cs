@@ -445,7 +445,7 @@ namespace Dalnero
             if (pendingDestructiveScript == null) return false;
 
             string script = pendingDestructiveScript;
-            string request = lastReplyText;
+            string request = pendingDestructiveRequest;
             string reply = userMessage.Trim().ToLowerInvariant().TrimEnd('.', '!');
             string[] confirms = { "yes", "y", "yeah", "yep", "yup", "sure", "ok", "okay", "confirm", "confirmed", "correct", "do it", "run it", "go ahead", "proceed" };
             string[] declines = { "no", "n", "nope", "cancel", "stop", "abort", "don't", "dont", "never mind", "nevermind" };
@@ -479,31 +479,31 @@ namespace Dalnero
         private void ClearDestructiveGate()
         {
             pendingDestructiveScript = null;
-            lastReplyText = "";
+            pendingDestructiveRequest = "";
         }
 
         private bool ResolvePdfImportReply(string userMessage)
         {
-            // A null lastSummary means no PDF import is waiting. While one waits, lastSummary
-            // holds its script.
-            if (lastSummary == null) return false;
+            // A null pendingPdfScript means no PDF import is waiting. While one waits,
+            // pendingPdfScript holds its script.
+            if (pendingPdfScript == null) return false;
 
-            string script = lastSummary;
+            string script = pendingPdfScript;
             string reply = userMessage.Trim().ToLowerInvariant().TrimEnd('.', '!');
             string[] confirms = { "yes", "y", "yeah", "yep", "yup", "sure", "ok", "okay", "confirm", "confirmed", "correct", "do it", "run it", "go ahead", "proceed" };
             string[] declines = { "no", "n", "nope", "cancel", "stop", "abort", "don't", "dont", "never mind", "nevermind" };
 
             if (confirms.Contains(reply))
             {
-                string createdUtc = lastErrorText;
-                string question = lastScriptName;
-                lastSummary = null;
-                lastErrorText = null;
-                lastScriptName = null;
+                string createdUtc = pendingPdfCreatedUtc;
+                string question = pendingPdfQuestion;
+                pendingPdfScript = null;
+                pendingPdfCreatedUtc = null;
+                pendingPdfQuestion = null;
                 // Remembering the result's createdUtc makes OfferPendingPdfImport skip this same
                 // result if it is seen again.
-                cancelledRequest = createdUtc;
-                hasScriptOutput = true;
+                confirmedPdfCreatedUtc = createdUtc;
+                pdfImportRunning = true;
                 LogRoutingEvent("(pdf import)", 0, null, "GATE-CONFIRMED-PDF-IMPORT");
 
                 bool started = StartRaise(script, null);
@@ -511,11 +511,11 @@ namespace Dalnero
                 // answered again.
                 if (!started)
                 {
-                    lastSummary = script;
-                    lastErrorText = createdUtc;
-                    lastScriptName = question;
-                    cancelledRequest = null;
-                    hasScriptOutput = false;
+                    pendingPdfScript = script;
+                    pendingPdfCreatedUtc = createdUtc;
+                    pendingPdfQuestion = question;
+                    confirmedPdfCreatedUtc = null;
+                    pdfImportRunning = false;
                     return true;
                 }
 
@@ -535,17 +535,17 @@ namespace Dalnero
 
             // Unlike the other gates, an unclear reply keeps the import gate open and repeats the
             // question with buttons.
-            AddMessage("assistant", lastScriptName ?? "Run this PDF import?");
+            AddMessage("assistant", pendingPdfQuestion ?? "Run this PDF import?");
             AddSuggestionButtons(new List<(string, string)> { ("Yes, run it", "yes"), ("No", "no") });
             return true;
         }
 
         private void ClearPdfImportGate()
         {
-            lastSummary = null;
-            lastErrorText = null;
-            lastScriptName = null;
-            cancelledRequest = null;
+            pendingPdfScript = null;
+            pendingPdfCreatedUtc = null;
+            pendingPdfQuestion = null;
+            confirmedPdfCreatedUtc = null;
             try { if (File.Exists(PdfImportScriptPath)) File.Delete(PdfImportScriptPath); } catch { }
             try { if (File.Exists(PdfImportResultPath)) File.Delete(PdfImportResultPath); } catch { }
         }
@@ -578,7 +578,7 @@ namespace Dalnero
             string createdUtc = result["createdUtc"]?.ToString() ?? "";
             // A result the user already confirmed is not offered twice. An empty createdUtc never
             // counts as a match.
-            if (createdUtc.Length > 0 && createdUtc == cancelledRequest) return;
+            if (createdUtc.Length > 0 && createdUtc == confirmedPdfCreatedUtc) return;
 
             // Only a parseable timestamp older than ten minutes is dropped. A missing or malformed
             // one is still offered.
@@ -611,8 +611,8 @@ namespace Dalnero
 
             // Gate state is set before any message, so the next reply is read as an answer to this
             // offer.
-            lastSummary = script;
-            lastErrorText = createdUtc;
+            pendingPdfScript = script;
+            pendingPdfCreatedUtc = createdUtc;
 
             if (result["usage"] is JObject usage)
             {
@@ -642,15 +642,15 @@ namespace Dalnero
                     ? confidenceReason
                     : "This is probably not a plan I can read yet. " + confidenceReason
                       + "\n\nIf this sheet has more than one drawing on it, draw a crop box around the floor plan and try again.";
-                lastScriptName = $"{warning}\n\nIf you build anyway, it will create {string.Join(", ", counts)} on {level}.";
-                AddMessage("assistant", lastScriptName);
+                pendingPdfQuestion = $"{warning}\n\nIf you build anyway, it will create {string.Join(", ", counts)} on {level}.";
+                AddMessage("assistant", pendingPdfQuestion);
                 // On low confidence, Cancel is offered first.
                 AddSuggestionButtons(new List<(string, string)> { ("Cancel", "no"), ("Build anyway", "yes") });
             }
             else
             {
-                lastScriptName = $"This will create {string.Join(", ", counts)} on {level}. Run it?";
-                AddMessage("assistant", lastScriptName);
+                pendingPdfQuestion = $"This will create {string.Join(", ", counts)} on {level}. Run it?";
+                AddMessage("assistant", pendingPdfQuestion);
                 AddSuggestionButtons(new List<(string, string)> { ("Yes, run it", "yes"), ("No", "no") });
             }
         }

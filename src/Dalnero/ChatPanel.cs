@@ -73,16 +73,16 @@ namespace Dalnero
         string GatedRequest = "";
         int GatedProgress;
         string pendingDestructiveScript;
-        string lastReplyText = "";
+        string pendingDestructiveRequest = "";
         bool destructiveConfirmed;
         // PDF import gate: its script, createdUtc and question.
-        string lastSummary;
-        string lastErrorText;
-        string lastScriptName;
-        string cancelledRequest;
-        bool hasScriptOutput;
+        string pendingPdfScript;
+        string pendingPdfCreatedUtc;
+        string pendingPdfQuestion;
+        string confirmedPdfCreatedUtc;
+        bool pdfImportRunning;
         // A screenshot waiting to go to the model, as base64.
-        string lastAssistantText;
+        string pendingScreenshot;
         bool suppressNotices;
         readonly List<ChatMessage> ChatHistory = new List<ChatMessage>();
         int currentCommandId;
@@ -126,7 +126,7 @@ namespace Dalnero
             || GatedEntries.Count > 0
             || !string.IsNullOrEmpty(PendingClarifyEntry)
             || lastCommandKey != null
-            || lastSummary != null;
+            || pendingPdfScript != null;
 
         public ChatPanel()
         {
@@ -502,10 +502,10 @@ namespace Dalnero
             List<string> details = result["details"]?.ToObject<List<string>>() ?? new List<string>();
             string vaultPath = ChatInput;
 
-            if (hasScriptOutput)
+            if (pdfImportRunning)
             {
                 // A PDF import the user confirmed.
-                hasScriptOutput = false;
+                pdfImportRunning = false;
                 if (kind != null) AddMessage("assistant", BuildPdfFailureMessage(error));
                 else
                 {
