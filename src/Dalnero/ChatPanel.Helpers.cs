@@ -628,8 +628,8 @@ namespace Dalnero
         {
             public string Text;
             public ChatPanel Panel;
-            public string ExpectedState;
-            public int Attempt;
+            public string Nonce;
+            public int CommandId;
 
             internal bool TextContainsIgnoreCase(string value) => Text.Contains(value, StringComparison.OrdinalIgnoreCase);
 
@@ -650,22 +650,22 @@ namespace Dalnero
 
             internal void RetryIfCurrent()
             {
-                // The raise result is handled only if lastCommandText still equals the value
+                // The raise result is handled only if pendingNonce still equals the value
                 // captured when the request was made. A newer command in the meantime makes this a
                 // no-op, so a late completion cannot act on the wrong turn.
-                if (Panel.lastCommandText != ExpectedState) return;
-                Panel.HandleRaiseResult(Attempt);
+                if (Panel.pendingNonce != Nonce) return;
+                Panel.HandleRaiseResult(CommandId);
             }
         }
 
-        private sealed partial class DelayedRefreshHandler
+        private sealed partial class ResultWatch
         {
             public DateTime StartedAt;
             public ChatPanel Panel;
             public DispatcherTimer Timer;
             public DateTime LastCheck;
-            public bool IsPending;
-            public int Attempts;
+            public bool IsReading;
+            public int CommandId;
         }
     }
 }

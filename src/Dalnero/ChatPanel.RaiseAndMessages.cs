@@ -29,10 +29,10 @@ namespace Dalnero
             hasVaultMatch = PresetScriptNames.Any(request.TextContainsIgnoreCase);
 
             // A fresh nonce is minted for every raise. It is both written into the pending file
-            // and carried on the request as ExpectedState, so a later result can be matched to
+            // and carried on the request as Nonce, so a later result can be matched to
             // this exact hand-off and not to an earlier one.
-            lastCommandText = Guid.NewGuid().ToString("N");
-            currentRevision = currentCommandId;
+            pendingNonce = Guid.NewGuid().ToString("N");
+            raisedCommandId = currentCommandId;
 
             try
             {
@@ -53,7 +53,7 @@ namespace Dalnero
                 // template when this request carries one, else the codegen scratch.
                 string scriptKind = vaultPath != null ? "vault" : "codegen";
                 string markedCode = request.Text
-                    + "\n// __nonce__:" + lastCommandText
+                    + "\n// __nonce__:" + pendingNonce
                     + "\n// __source__:" + scriptKind + "\n";
 
                 // The nonce and source markers are appended after the script text, so the script
@@ -70,11 +70,11 @@ namespace Dalnero
             // Delay-raise test mode: stretch the window in which the
             // pending script is armed but Revit has not been poked yet.
             int delayMs = DalneroConfig.TestRaiseDelayMs;
-            // ExpectedState and Attempt are captured on the request before the optional delay. The
+            // Nonce and CommandId are captured on the request before the optional delay. The
             // delayed continuation then works from these copies and not from whatever
-            // lastCommandText and currentRevision hold when it fires.
-            request.ExpectedState = lastCommandText;
-            request.Attempt = currentRevision;
+            // pendingNonce and raisedCommandId hold when it fires.
+            request.Nonce = pendingNonce;
+            request.CommandId = raisedCommandId;
             if (delayMs > 0)
             {
                 AppendRoutingLog($"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\tTEST-RAISE-DELAY\tms={delayMs}");
@@ -86,12 +86,12 @@ namespace Dalnero
             }
             else
             {
-                HandleRaiseResult(request.Attempt);
+                HandleRaiseResult(request.CommandId);
             }
             return true;
         }
 
-        void HandleRaiseResult(int revision)
+        void HandleRaiseResult(int commandId)
         {
             try
             {
@@ -114,9 +114,9 @@ namespace Dalnero
                     catch
                     {
                     }
-                    lastCommandText = null;
-                    currentRevision = 0;
-                    DropHistoryFrom("RAISE-DENIED", revision);
+                    pendingNonce = null;
+                    raisedCommandId = 0;
+                    DropHistoryFrom("RAISE-DENIED", commandId);
                     AddMessage("assistant", "Finish the current Revit command first, then send that again.");
                     AppendRoutingLog($"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\tRAISE-DENIED\t{req}");
                     return;
@@ -136,31 +136,31 @@ namespace Dalnero
                 ShowAnalyzing();
 
             CancelButton.Visibility = Visibility.Visible;
-            StartHeartbeat();
+            StartResultWatch();
         }
 
         /// <summary>
-        /// Only one heartbeat timer is live at a time: any previous pollTimer is stopped before the
+        /// Only one result watch is live at a time: any previous pollTimer is stopped before the
         /// new one replaces it. The watch polls every 500 ms and is stamped with currentCommandId,
         /// so its ticks belong to this command.
         /// </summary>
-        void StartHeartbeat()
+        void StartResultWatch()
         {
-            var watch = new DelayedRefreshHandler { Panel = this };
+            var watch = new ResultWatch { Panel = this };
             pollTimer?.Stop();
             watch.StartedAt = DateTime.UtcNow;
             watch.LastCheck = DateTime.UtcNow;
-            watch.IsPending = false;
-            watch.Attempts = currentCommandId;
+            watch.IsReading = false;
+            watch.CommandId = currentCommandId;
             watch.Timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
-            watch.Timer.Tick += watch.OnDelayedTick;
+            watch.Timer.Tick += watch.OnResultTick;
             pollTimer = watch.Timer;
             watch.Timer.Start();
         }
 
         /// <summary>
-        /// The teardown order matters. The poll timer is stopped first so no heartbeat tick runs
-        /// against a half-reset state. DropHistoryFrom must read currentRevision before it is
+        /// The teardown order matters. The poll timer is stopped first so no result watch tick runs
+        /// against a half-reset state. DropHistoryFrom must read raisedCommandId before it is
         /// zeroed.
         /// </summary>
         void StopRaise(string reason = "STOP")
@@ -178,9 +178,9 @@ namespace Dalnero
             {
             }
             AwaitingClarification = false;
-            lastCommandText = null;
-            DropHistoryFrom(reason, currentRevision);
-            currentRevision = 0;
+            pendingNonce = null;
+            DropHistoryFrom(reason, raisedCommandId);
+            raisedCommandId = 0;
             ClearDestructiveGate();
             ReportStoppedSteps(false);
         }
@@ -278,9 +278,9 @@ namespace Dalnero
         void ReportPreRaiseFailure(Exception ex, string message)
         {
             AppendRoutingLog($"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\tPRE-RAISE-FAIL\t{ex.GetType().Name}\t{ex.Message.Replace('\t', ' ').Replace('\n', ' ')}");
-            lastCommandText = null;
-            DropHistoryFrom("PRE-RAISE-FAIL", currentRevision);
-            currentRevision = 0;
+            pendingNonce = null;
+            DropHistoryFrom("PRE-RAISE-FAIL", raisedCommandId);
+            raisedCommandId = 0;
             HideAnalyzing();
             AddMessage("assistant", message);
             AddActionButton("Reconnect", BeginResultWait);

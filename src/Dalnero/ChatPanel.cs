@@ -86,9 +86,9 @@ namespace Dalnero
         bool suppressNotices;
         readonly List<ChatMessage> ChatHistory = new List<ChatMessage>();
         int currentCommandId;
-        int currentRevision;
+        int raisedCommandId;
         // The nonce of the script handed to Revit and not yet answered.
-        string lastCommandText;
+        string pendingNonce;
         string LastWorkflowCode;
         bool hasVaultMatch;
         DispatcherTimer pollTimer;
@@ -491,7 +491,7 @@ namespace Dalnero
         {
             HideAnalyzing();
             CancelButton.Visibility = Visibility.Collapsed;
-            lastCommandText = null;
+            pendingNonce = null;
             cancelRequested = false;
             string source = (string)result["source"];
             string kind = (string)result["errorKind"];
@@ -581,31 +581,31 @@ namespace Dalnero
             {
                 HideThinking();
                 // A corrected or follow-up script that the answer raised is still waited for.
-                if (lastCommandText != null) CancelButton.Visibility = Visibility.Visible;
+                if (pendingNonce != null) CancelButton.Visibility = Visibility.Visible;
             }
         }
 
         // ---------- Nested helpers ----------
-        private sealed partial class DelayedRefreshHandler
+        private sealed partial class ResultWatch
         {
             /// <summary>
             /// The result loop: waits for the result file that carries the current nonce, and
             /// stops the wait when Revit has gone quiet or the run is past its time.
             /// </summary>
-            internal async void OnDelayedTick(object sender, EventArgs e)
+            internal async void OnResultTick(object sender, EventArgs e)
             {
                 // A newer command or a cancel has replaced this wait.
-                if (Panel.pollTimer != Timer || Panel.currentCommandId != Attempts)
+                if (Panel.pollTimer != Timer || Panel.currentCommandId != CommandId)
                 {
                     Timer.Stop();
                     return;
                 }
-                if (IsPending) return;
-                IsPending = true;
+                if (IsReading) return;
+                IsReading = true;
                 try
                 {
                     LastCheck = DateTime.UtcNow;
-                    JObject result = ReadResult(Panel.lastCommandText);
+                    JObject result = ReadResult(Panel.pendingNonce);
                     if (result != null)
                     {
                         Timer.Stop();
@@ -628,7 +628,7 @@ namespace Dalnero
                 }
                 finally
                 {
-                    IsPending = false;
+                    IsReading = false;
                 }
             }
 
