@@ -20,18 +20,18 @@ namespace Dalnero
         private async Task<string> GetModelReplyAsync()
         {
             if (CloudModeEnabled)
-                return await GetReplyTextAsync();
+                return await GetCloudReplyAsync();
 
-            return await CollectOutputAsync();
+            return await GetLocalReplyAsync();
         }
 
         // ---------- Cloud backend (cached system prompt) ----------
-        private async Task<string> GetReplyTextAsync()
+        private async Task<string> GetCloudReplyAsync()
         {
             // The cache setting is logged once per panel instance, on the first cloud call.
-            if (!hasStarted)
+            if (!cacheTtlLogged)
             {
-                hasStarted = true;
+                cacheTtlLogged = true;
                 AppendRoutingLog($"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\tCACHE\tttl={DalneroConfig.CacheTtl}");
             }
 
@@ -165,7 +165,7 @@ namespace Dalnero
             JToken outputTokens = obj["usage"]?["output_tokens"];
             // A missing or null output_tokens value gives -1, so a count of zero stays distinct
             // from no count at all.
-            exitCode = outputTokens == null || outputTokens.Type == JTokenType.Null
+            lastOutputTokens = outputTokens == null || outputTokens.Type == JTokenType.Null
                 ? -1
                 : outputTokens.Value<int>();
 
@@ -208,7 +208,7 @@ namespace Dalnero
         }
 
         // ---------- Local backend (LM Studio, OpenAI-compatible) ----------
-        private async Task<string> CollectOutputAsync()
+        private async Task<string> GetLocalReplyAsync()
         {
             string sys = BuildModelPrompt();
             List<object> args = new List<object>();

@@ -150,14 +150,14 @@ namespace Dalnero
         /// </summary>
         private void TryStartClarification(string reply) {
             try {
-                if (ChatInput == null || !AwaitingClarification) return;
+                if (currentVaultScript == null || !AwaitingClarification) return;
                 if (!Regex.IsMatch(reply ?? "", "Which (?:one|column|field|date)[^?]*\\?", RegexOptions.IgnoreCase)) return;
 
-                VaultEntry entry = FindScript(ChatInput);
+                VaultEntry entry = FindScript(currentVaultScript);
                 VaultParam param = entry?.Parameters?.FirstOrDefault(PredicateCache.IsRequiredStringParam);
                 if (param == null) return;
 
-                PendingClarifyEntry = ChatInput;
+                PendingClarifyEntry = currentVaultScript;
                 PendingRequestText = LastUserRequest ?? "";
                 PendingParams = new List<VaultParam> { param };
                 CollectedAnswers.Clear();
@@ -230,14 +230,14 @@ namespace Dalnero
         }
 
         private void StartPdfWatch() {
-            var watchdog = new ExpiryWatchdog();
-            watchdog.Panel = this;
+            var watch = new PdfImportWatch();
+            watch.Panel = this;
             // Any earlier PDF watch is stopped so only one timer ticks; each watch gets its own
             // start time.
             PdfTimer?.Stop();
-            watchdog.StartedAt = DateTime.UtcNow;
+            watch.StartedAt = DateTime.UtcNow;
             PdfTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-            PdfTimer.Tick += watchdog.CheckPendingState;
+            PdfTimer.Tick += watch.OnPdfWatchTick;
             PdfTimer.Start();
         }
 
@@ -354,8 +354,8 @@ namespace Dalnero
         }
 
         private string SuggestWorkflowTitle() {
-            if (ChatInput != null) {
-                string entryName = FindScript(ChatInput)?.Name;
+            if (currentVaultScript != null) {
+                string entryName = FindScript(currentVaultScript)?.Name;
                 if (!string.IsNullOrWhiteSpace(entryName)) return entryName;
             }
             string lastRequest = ChatHistory.LastOrDefault(PredicateCache.IsUserTurn)?.content;
@@ -393,7 +393,7 @@ namespace Dalnero
                 item.Script = item.Context.Scripts[i];
                 AddScriptCard(FormatSavedLabel(item.Script), item.Script.Code, item.RunScript, item.DeleteScript);
             }
-            ShowPlaybookAsync();
+            ShowPlaybookHint();
         }
 
         private static List<SavedScript> LoadSavedScripts(bool throwOnError = false) {
@@ -511,7 +511,7 @@ namespace Dalnero
                 GatedEntries.Clear();
                 GatedEntries.Add(entry);
                 GatedRequest = request;
-                GatedProgress = 100;
+                GatedScore = 100;
                 LogRoutingEvent(request, 100, filter.TargetFile, "GATED-AWAITING-CONFIRM");
                 return null;
             }

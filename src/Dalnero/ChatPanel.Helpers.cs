@@ -100,25 +100,25 @@ namespace Dalnero
 
         private sealed class ReplyHandler
         {
-            public string InputText;
+            public string Reply;
             public ChatPanel Panel;
             public bool IsHandled;
             public string UserText;
 
             internal void Run()
             {
-                (string reply, string script) = SplitExecuteBlock(InputText);
+                (string reply, string script) = SplitExecuteBlock(Reply);
                 if (IsEmptyOrStalling(script, reply))
                 {
                     IsHandled = Panel.HandleEmptyResponse(UserText);
                 }
-                else if (script == null && IsStuckOutput(reply))
+                else if (script == null && IsModelQuestion(reply))
                 {
-                    // A stuck, script-less reply is treated as a clarifying question. The reply
-                    // and the prompt are stored as the pending clarification, and attemptCount is
-                    // reset so the answer starts a fresh attempt cycle.
-                    Panel.lastCommandKey = reply;
-                    Panel.pendingScriptKey = UserText;
+                    // A script-less reply that asks something is treated as a clarifying question.
+                    // The reply and the prompt are stored as the pending clarification, and
+                    // attemptCount is reset so the answer starts a fresh attempt cycle.
+                    Panel.modelQuestion = reply;
+                    Panel.modelQuestionRequest = UserText;
                     Panel.attemptCount = 0;
                     LogRoutingEvent(UserText, 0, null, "CLARIFY-ASK");
                     Panel.AddMessage("assistant", FilterUnsupportedReply(reply));
@@ -147,7 +147,7 @@ namespace Dalnero
                         // pendingDestructiveScript and waits for the yes/no buttons. Every other
                         // script starts straight away. The prompt is kept in pendingDestructiveRequest so
                         // the confirmation can be tied back to the request.
-                        if (MatchesActionIntent(UserText, script))
+                        if (MatchesDestructiveIntent(UserText, script))
                         {
                             Panel.pendingDestructiveScript = script;
                             Panel.pendingDestructiveRequest = UserText;
@@ -178,10 +178,10 @@ namespace Dalnero
                 {
                     IsHandled = Panel.HandleEmptyResponse(Panel.lastPrompt);
                 }
-                else if (script == null && IsStuckOutput(reply))
+                else if (script == null && IsModelQuestion(reply))
                 {
-                    Panel.lastCommandKey = reply;
-                    Panel.pendingScriptKey = Panel.lastPrompt;
+                    Panel.modelQuestion = reply;
+                    Panel.modelQuestionRequest = Panel.lastPrompt;
                     Panel.attemptCount = 0;
                     LogRoutingEvent(Panel.lastPrompt, 0, null, "CLARIFY-ASK");
                     // The retry path additionally strips log lines, which the first-reply path
@@ -230,7 +230,7 @@ namespace Dalnero
                                 }
                                 Panel.consecutiveEmpty++;
                             }
-                            if (MatchesActionIntent(Panel.lastPrompt, script))
+                            if (MatchesDestructiveIntent(Panel.lastPrompt, script))
                             {
                                 Panel.pendingDestructiveScript = script;
                                 Panel.pendingDestructiveRequest = Panel.lastPrompt;
@@ -259,8 +259,8 @@ namespace Dalnero
 
             internal void StartPollTimer()
             {
-                PollTimerTick tick = new PollTimerTick();
-                tick.Starter = this;
+                BriefingPoll tick = new BriefingPoll();
+                tick.Runner = this;
                 tick.TickCount = 0;
                 tick.Timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
                 tick.Timer.Tick += tick.OnPollTick;
@@ -268,11 +268,11 @@ namespace Dalnero
             }
         }
 
-        private sealed class PollTimerTick
+        private sealed class BriefingPoll
         {
             public int TickCount;
             public DispatcherTimer Timer;
-            public MorningBriefingRunner Starter;
+            public MorningBriefingRunner Runner;
 
             internal void OnPollTick(object sender, EventArgs e)
             {
@@ -282,7 +282,7 @@ namespace Dalnero
                     Timer.Stop();
                     return;
                 }
-                ChatPanel panel = Starter.Panel;
+                ChatPanel panel = Runner.Panel;
                 if (!panel.InputBox.IsEnabled) return;
                 // A running panel poll timer counts as busy, so the briefing never starts while
                 // another poll is in flight.
@@ -295,7 +295,7 @@ namespace Dalnero
                 Timer.Stop();
                 VaultEntry entry = panel.LoadVaultEntries().FirstOrDefault(PredicateCache.IsA123EntryReady);
                 if (entry == null) return;
-                LogRoutingEvent("(project opened: " + Starter.ProjectName + ")", 100, entry.CsharpFile, "BRIEFING");
+                LogRoutingEvent("(project opened: " + Runner.ProjectName + ")", 100, entry.CsharpFile, "BRIEFING");
                 panel.RunScript(entry.CsharpFile, null, null);
             }
         }
@@ -347,12 +347,12 @@ namespace Dalnero
             }
         }
 
-        private sealed class ExpiryWatchdog
+        private sealed class PdfImportWatch
         {
             public DateTime StartedAt;
             public ChatPanel Panel;
 
-            internal void CheckPendingState(object sender, EventArgs e)
+            internal void OnPdfWatchTick(object sender, EventArgs e)
             {
                 try
                 {
@@ -367,9 +367,9 @@ namespace Dalnero
                     bool pending = Panel.pendingDestructiveScript != null
                         || Panel.GatedEntries.Count > 0
                         || !string.IsNullOrEmpty(Panel.PendingClarifyEntry)
-                        || Panel.lastCommandKey != null;
+                        || Panel.modelQuestion != null;
                     // A pending PDF import is offered only when none is waiting already, nothing is
-                    // running and no confirmation, gated entry, clarification or stuck reply is
+                    // running and no confirmation, gated entry, clarification or model question is
                     // waiting. This keeps the offer from interrupting an open decision.
                     if (Panel.pendingPdfScript == null && !busy && !pending && File.Exists(PdfImportResultPath))
                         Panel.OfferPendingPdfImport();

@@ -458,9 +458,9 @@ namespace Dalnero
         /// async void is the only shape that fits a RoutedEventHandler. An exception from the
         /// awaited call is rethrown on the UI dispatcher instead of being returned to the caller.
         /// </summary>
-        async void RefreshActiveSheetDots(object sender, RoutedEventArgs e) => await GetActiveSheetDotsAsync();
+        async void OnPaneLoaded(object sender, RoutedEventArgs e) => await OnPaneLoadedAsync();
 
-        void AutoCheckTimer_Tick(object sender, EventArgs e) => UpdateLinkState();
+        void OnLinkTimerTick(object sender, EventArgs e) => UpdateLinkState();
 
         /// <summary>
         /// null becomes "". Backslashes become forward slashes and outer whitespace is trimmed:
@@ -530,17 +530,18 @@ namespace Dalnero
 
         void ShowBuiltNotice() => AddMessage("tool", "✅ Built.");
 
-        void BeginResultWait()
+        void ReconnectAfterFailedRaise()
         {
-            // Not awaited: this method returns at once, and nothing here observes when the wait
-            // finishes or whether it throws.
-            WaitForResultAsync();
+            // Not awaited: this method returns at once, and nothing here observes when the
+            // reconnect finishes or whether it throws.
+            ReconnectAsync();
         }
 
-        void ResumeResultWait()
+        void ReconnectAfterStaleHeartbeat()
         {
-            // Same unawaited call as BeginResultWait; control returns before the wait completes.
-            WaitForResultAsync();
+            // Same unawaited call as ReconnectAfterFailedRaise; control returns before the
+            // reconnect completes.
+            ReconnectAsync();
         }
     }
 }

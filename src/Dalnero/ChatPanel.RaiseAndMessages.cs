@@ -22,7 +22,7 @@ namespace Dalnero
         bool StartRaise(string text, string vaultPath = null)
         {
             var request = new RaiseRequest { Text = text, Panel = this };
-            ChatInput = vaultPath;
+            currentVaultScript = vaultPath;
             pollTimer?.Stop();
 
             LastWorkflowCode = request.Text;
@@ -283,14 +283,14 @@ namespace Dalnero
             raisedCommandId = 0;
             HideAnalyzing();
             AddMessage("assistant", message);
-            AddActionButton("Reconnect", BeginResultWait);
+            AddActionButton("Reconnect", ReconnectAfterFailedRaise);
         }
 
         void ReportStaleHeartbeat(double staleSeconds, string source, string lastState)
         {
             AddMessage("assistant", "Revit didn't finish that one. Press Escape in Revit if a command is active,"
                 + " then try again, or press Reconnect.");
-            AddActionButton("Reconnect", ResumeResultWait);
+            AddActionButton("Reconnect", ReconnectAfterStaleHeartbeat);
             if (DalneroConfig.DogfoodMode)
             {
                 // The caller passes a value at or near double.MaxValue when no heartbeat was ever
@@ -360,7 +360,7 @@ namespace Dalnero
             ErrorClassifierState state = default;
             Exception root = ex;
             while (root.InnerException != null) root = root.InnerException;
-            state.Pattern = ex.Message + " " + root.Message;
+            state.Text = ex.Message + " " + root.Message;
             state.Comparison = StringComparison.OrdinalIgnoreCase;
 
             if (root is HttpRequestException || root is SocketException

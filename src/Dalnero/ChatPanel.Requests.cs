@@ -52,7 +52,7 @@ namespace Dalnero
                     && this.pendingPdfScript == null
                     && this.GatedEntries.Count <= 0
                     && string.IsNullOrEmpty(this.PendingClarifyEntry))
-                || this.lastCommandKey != null;
+                || this.modelQuestion != null;
             if (!isBusy)
             {
                 // A fresh request starts a new command id and drops the messages that
@@ -71,7 +71,7 @@ namespace Dalnero
                     || this.ResolvePdfImportReply(context.Prompt)
                     || this.ResolveGateReply(context.Prompt)
                     || this.TryHandleClarifyReply(context.Prompt)
-                    || await this.ValidateScriptAsync(context.Prompt))
+                    || await this.ResolveModelQuestionReplyAsync(context.Prompt))
                 {
                     this.StopThinking();
                     this.AttachButton.IsEnabled = true;
@@ -85,14 +85,14 @@ namespace Dalnero
                     this.OnPickPdfClick(null, null);
                     return;
                 }
-                var deferred = new DeferredPromptAction();
-                deferred.Context = context;
-                deferred.Prompt = this.RouteUserMessage(deferred.Context.Prompt);
+                var routed = new RoutedScriptAction();
+                routed.Context = context;
+                routed.ScriptFile = this.RouteUserMessage(routed.Context.Prompt);
                 // RouteUserMessage fills GatedEntries; one match asks yes/no, with wording that
-                // depends on whether GatedProgress reached 90.
+                // depends on whether GatedScore reached 90.
                 if (this.GatedEntries.Count == 1)
                 {
-                    this.AddMessage("assistant", this.GatedProgress >= 90
+                    this.AddMessage("assistant", this.GatedScore >= 90
                         ? "Run \"" + GetDisplayName(this.GatedEntries[0]) + "\"? It changes the model."
                         : "This looks like \"" + GetDisplayName(this.GatedEntries[0]) + "\" but I'm not certain: confirm?");
                     this.AddSuggestionButtons(new List<(string, string)>
@@ -113,22 +113,22 @@ namespace Dalnero
                     this.AddSuggestionButtons(choices);
                     return;
                 }
-                // A routed prompt is sent after a 1.5 second pause, on the UI thread, so the "On
+                // A routed script runs after a 1.5 second pause, on the UI thread, so the "On
                 // it." message shows first.
-                if (deferred.Prompt != null)
+                if (routed.ScriptFile != null)
                 {
                     this.AddMessage("assistant", "On it.");
                     await Task.Delay(1500);
-                    this.Dispatcher.Invoke(new Action(deferred.SendDeferredPrompt));
+                    this.Dispatcher.Invoke(new Action(routed.RunRoutedScript));
                     return;
                 }
                 var reply = await this.GetModelReplyAsync();
                 // An empty model reply gets exactly one more attempt; the result of the second
                 // check is ignored.
-                if (this.ShouldRetryEmpty(deferred.Context.Prompt, reply))
+                if (this.ShouldRetryEmpty(routed.Context.Prompt, reply))
                 {
                     var followUp = await this.GetModelReplyAsync();
-                    this.ShouldRetryEmpty(deferred.Context.Prompt, followUp);
+                    this.ShouldRetryEmpty(routed.Context.Prompt, followUp);
                 }
             }
             catch (Exception ex)
@@ -167,7 +167,7 @@ namespace Dalnero
             this.AttachButton.IsEnabled = false;
             this.StartThinking("Dalnero is thinking");
             // Cleared on every send so EnsureSuggestions offers the chips again after the reply.
-            this.isStartupDone = false;
+            this.suggestionsShown = false;
             if (!this.suppressNotices)
             {
                 this.AddMessage("user", userText);
@@ -180,12 +180,12 @@ namespace Dalnero
                     && this.pendingDestructiveScript == null
                     && this.pendingPdfScript == null
                     && string.IsNullOrEmpty(this.PendingClarifyEntry))
-                || this.lastCommandKey != null;
+                || this.modelQuestion != null;
             if (!hasPending)
             {
                 // A new send while an earlier queue remains reports its unrun steps before it is
                 // replaced.
-                if (this.ChatLog != null && this.ChatLog.Count > 0)
+                if (this.queuedSteps != null && this.queuedSteps.Count > 0)
                 {
                     this.ReportStoppedSteps(true);
                 }
@@ -205,7 +205,7 @@ namespace Dalnero
                         overflow = lines.Skip(10).ToList();
                         lines = lines.Take(10).ToList();
                     }
-                    this.ChatLog = lines;
+                    this.queuedSteps = lines;
                     this.currentStepIndex = 0;
                     this.isStepRunning = false;
                     var summary = new StringBuilder();
@@ -229,16 +229,16 @@ namespace Dalnero
         // Runs the next queued step unless a script is still open, then the rest of the queue.
         private async Task ContinueAsync()
         {
-            if (this.ChatLog == null || this.ChatLog.Count == 0)
+            if (this.queuedSteps == null || this.queuedSteps.Count == 0)
             {
                 return;
             }
             // Past the last step the queue is cleared and sending is enabled again; the "All done"
             // line appears only for more than one step.
-            if (this.currentStepIndex >= this.ChatLog.Count)
+            if (this.currentStepIndex >= this.queuedSteps.Count)
             {
-                var completedCount = this.ChatLog.Count;
-                this.ChatLog = null;
+                var completedCount = this.queuedSteps.Count;
+                this.queuedSteps = null;
                 this.currentStepIndex = 0;
                 this.isStepRunning = false;
                 if (completedCount > 1)
@@ -258,9 +258,9 @@ namespace Dalnero
                 return;
             }
             this.isStepRunning = true;
-            var nextStep = this.ChatLog[this.currentStepIndex];
+            var nextStep = this.queuedSteps[this.currentStepIndex];
             var current = this.currentStepIndex + 1;
-            var total = this.ChatLog.Count;
+            var total = this.queuedSteps.Count;
             // The index moves before the step runs, so a re-entrant ContinueAsync call cannot run
             // the same step twice.
             this.currentStepIndex += 1;
@@ -272,9 +272,9 @@ namespace Dalnero
             await this.ContinueAsync();
         }
 
-        private async Task<bool> ValidateScriptAsync(string userText)
+        private async Task<bool> ResolveModelQuestionReplyAsync(string userText)
         {
-            if (this.lastCommandKey == null)
+            if (this.modelQuestion == null)
             {
                 return false;
             }
@@ -289,11 +289,11 @@ namespace Dalnero
             // an ordinary prompt.
             if (abort.Contains(normalized))
             {
-                this.lastCommandKey = null;
-                this.pendingScriptKey = "";
+                this.modelQuestion = null;
+                this.modelQuestionRequest = "";
                 return false;
             }
-            var question = this.pendingScriptKey;
+            var question = this.modelQuestionRequest;
             // The stored question and the user's answer are merged into one message; the separate
             // user entry is removed and the last assistant message is overwritten so history holds
             // the combined text once.
@@ -312,8 +312,8 @@ namespace Dalnero
             {
                 this.ChatHistory.Add(new ChatMessage { Role = "user", content = composed, Command = this.currentCommandId });
             }
-            this.lastCommandKey = null;
-            this.pendingScriptKey = "";
+            this.modelQuestion = null;
+            this.modelQuestionRequest = "";
             this.lastPrompt = composed;
             LogRoutingEvent(userText, 100, null, "CLARIFY-REPLY");
             var answer = await this.GetModelReplyAsync();
@@ -326,7 +326,7 @@ namespace Dalnero
             return true;
         }
 
-        private async Task WaitForResultAsync()
+        private async Task ReconnectAsync()
         {
             this.StopRaise("RECONNECT");
             // The heartbeat time taken before reconnecting is the baseline; only a write after it
@@ -334,15 +334,15 @@ namespace Dalnero
             var hbBefore = File.Exists(IdlingScriptRunner.HeartbeatFile)
                 ? File.GetLastWriteTimeUtc(IdlingScriptRunner.HeartbeatFile)
                 : System.DateTime.MinValue;
-            String vault;
+            string outcome;
             try
             {
-                vault = IdlingScriptRunner.Reconnect();
+                outcome = IdlingScriptRunner.Reconnect();
             }
             catch (System.Exception ex)
             {
                 // Tabs and newlines are replaced because the log line below is tab-separated.
-                vault = "reconnect-failed:"
+                outcome = "reconnect-failed:"
                     + ex.Message.Replace('\t', ' ').Replace('\n', ' ');
             }
             var healthy = false;
@@ -359,14 +359,14 @@ namespace Dalnero
                     break;
                 }
             }
-            AppendRoutingLog($"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\tRECONNECT\t{vault}"
+            AppendRoutingLog($"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\tRECONNECT\t{outcome}"
                 + "\thb_refreshed=" + (healthy ? "true" : "false"));
             if (healthy) AddMessage("status", "Reconnected."); else AddMessage("assistant", "Still no response from Revit. If a Revit command or dialog is open, close it with Escape, then press Reconnect again.");
         }
 
         private async void OnReconnectClicked(object sender, RoutedEventArgs e)
         {
-            await this.WaitForResultAsync();
+            await this.ReconnectAsync();
         }
 
         private async void OnSendClicked(object sender, RoutedEventArgs e)

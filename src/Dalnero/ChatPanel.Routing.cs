@@ -122,7 +122,7 @@ namespace Dalnero
                 GatedEntries.Clear();
                 GatedEntries.Add(best);
                 GatedRequest = userMessage;
-                GatedProgress = bestScore;
+                GatedScore = bestScore;
                 LogRoutingEvent(userMessage, bestScore, bestFile, "GATED-AWAITING-CONFIRM");
                 return null;
             }
@@ -135,7 +135,7 @@ namespace Dalnero
                 GatedEntries.Clear();
                 GatedEntries.AddRange(top.Select(c => c.Entry).Take(3));
                 GatedRequest = userMessage;
-                GatedProgress = bestScore;
+                GatedScore = bestScore;
                 string outcome = GatedEntries.Count > 1
                     ? "GATED-MULTI " + string.Join("+", GatedEntries.Select(e => e.Id))
                     : "GATED-AWAITING-CONFIRM";
@@ -327,7 +327,7 @@ namespace Dalnero
             // or running.
             var gated = new List<VaultEntry>(GatedEntries);
             string request = GatedRequest;
-            int score = GatedProgress;
+            int score = GatedScore;
             string reply = userMessage.Trim().ToLowerInvariant().TrimEnd('.', '!');
 
             string[] declines = { "no", "n", "nope", "cancel", "stop", "abort", "don't", "dont", "never mind", "nevermind", "neither" };
@@ -436,7 +436,7 @@ namespace Dalnero
         {
             GatedEntries.Clear();
             GatedRequest = "";
-            GatedProgress = 0;
+            GatedScore = 0;
         }
 
         private bool ResolveDestructiveReply(string userMessage)

@@ -16,9 +16,9 @@ namespace Dalnero
             var proposals = new List<(string label, string cmd)>();
 
             // 1. Current view's tile (highest priority)
-            if (ChatInput != null)
+            if (currentVaultScript != null)
             {
-                var ve = FindScript(ChatInput);
+                var ve = FindScript(currentVaultScript);
                 if (ve != null && ve.Suggests.Count > 0)
                 {
                     var entries = LoadVaultEntries();
@@ -55,12 +55,12 @@ namespace Dalnero
         // Domain-specific ordering keyed off the current view name/tile id.
         string[] GetQuickActions()
         {
-            if (ChatInput != null)
+            if (currentVaultScript != null)
             {
                 // Matching is a case-insensitive substring test and the first match wins. A view
                 // name that contains several of these codes gets the list of whichever code is
                 // checked first.
-                var lower = ChatInput.ToLowerInvariant();
+                var lower = currentVaultScript.ToLowerInvariant();
                 if (lower.Contains("b1-01")) return new[] { "Tag Doors", "Tag Walls", "Export Room Schedule" };
                 if (lower.Contains("b1-02")) return new[] { "Tag Rooms", "Tag Walls", "Int. Elevations" };
                 if (lower.Contains("b1-04")) return new[] { "Tag Rooms", "Tag Doors", "Health Check" };
@@ -69,7 +69,7 @@ namespace Dalnero
                 if (lower.Contains("b3-05")) return new[] { "Tag Rooms", "Tag Doors", "Health Check" };
                 if (lower.Contains("b4-04")) return new[] { "Health Check", "Tag Rooms", "Screenshot" };
                 // Generic: the view's own Suggests already cover it
-                var ve = FindScript(ChatInput);
+                var ve = FindScript(currentVaultScript);
                 if (ve != null && ve.Suggests.Count > 0)
                 {
                     // When the view has its own suggestions, no quick actions are added, so the
@@ -103,8 +103,8 @@ namespace Dalnero
         {
             // The flag is set before building, so the chips are added at most once until a send,
             // a vault result or New chat clears it, even if this is called again.
-            if (isStartupDone) return;
-            isStartupDone = true;
+            if (suggestionsShown) return;
+            suggestionsShown = true;
             var proposals = BuildSuggestions();
             AddSuggestionButtons(proposals);
         }

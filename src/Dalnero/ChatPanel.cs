@@ -60,7 +60,7 @@ namespace Dalnero
 
         // ---------- State ----------
         // The vault script of the current run, or null for generated code.
-        string ChatInput;
+        string currentVaultScript;
         bool AwaitingClarification;
         string PendingClarifyEntry;
         string PendingRequestText = "";
@@ -71,7 +71,7 @@ namespace Dalnero
         static string PendingInput;
         readonly List<VaultEntry> GatedEntries = new List<VaultEntry>();
         string GatedRequest = "";
-        int GatedProgress;
+        int GatedScore;
         string pendingDestructiveScript;
         string pendingDestructiveRequest = "";
         bool destructiveConfirmed;
@@ -102,18 +102,18 @@ namespace Dalnero
         int emptyResponseStrikes;
         string lastPrompt = "";
         // A clarifying question of the model and the request it was asked for.
-        string lastCommandKey;
-        string pendingScriptKey = "";
+        string modelQuestion;
+        string modelQuestionRequest = "";
         bool cancelRequested;
-        int exitCode;
-        bool hasStarted;
+        int lastOutputTokens;
+        bool cacheTtlLogged;
         bool CloudModeEnabled = true;
         // The steps of a multi-line request.
-        List<string> ChatLog;
+        List<string> queuedSteps;
         int currentStepIndex;
         bool isStepRunning;
         bool isInitialized;
-        bool isStartupDone;
+        bool suggestionsShown;
         string VaultPath;
         List<VaultEntry> CachedVaultEntries;
         DateTime VaultWriteTime;
@@ -125,7 +125,7 @@ namespace Dalnero
             || pendingDestructiveScript != null
             || GatedEntries.Count > 0
             || !string.IsNullOrEmpty(PendingClarifyEntry)
-            || lastCommandKey != null
+            || modelQuestion != null
             || pendingPdfScript != null;
 
         public ChatPanel()
@@ -133,10 +133,10 @@ namespace Dalnero
             InitializeComponent();
             // Chat and every action stay off until a licence is verified (StartSession).
             SetSessionEnabled(false);
-            Loaded += RefreshActiveSheetDots;
+            Loaded += OnPaneLoaded;
             StatusText.MouseLeftButtonUp += OnReconnectClicked;
             linkTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-            linkTimer.Tick += AutoCheckTimer_Tick;
+            linkTimer.Tick += OnLinkTimerTick;
             linkTimer.Start();
         }
 
@@ -213,7 +213,7 @@ namespace Dalnero
         }
 
         // Runs when the pane is shown: the link dot, and a saved licence while chat is still off.
-        async Task GetActiveSheetDotsAsync()
+        async Task OnPaneLoadedAsync()
         {
             UpdateLinkState();
             if (!InputBox.IsEnabled) await CheckSavedLicenseAsync();
@@ -261,18 +261,18 @@ namespace Dalnero
         void OnClearClicked(object sender, RoutedEventArgs e)
         {
             if (pollTimer?.IsEnabled ?? false) StopRaise("NEW-CHAT");
-            ChatLog = null;
+            queuedSteps = null;
             currentStepIndex = 0;
             ClearPendingGate();
             ClearDestructiveGate();
             ClearClarification();
             ClearPdfImportGate();
-            lastCommandKey = null;
-            pendingScriptKey = "";
+            modelQuestion = null;
+            modelQuestionRequest = "";
             ChatHistory.Clear();
             currentCommandId++;
             MessageStack.Children.Clear();
-            isStartupDone = false;
+            suggestionsShown = false;
             EnsureSuggestions();
         }
 
@@ -391,7 +391,7 @@ namespace Dalnero
         }
 
         /// <summary>A script-less reply that asks the user something.</summary>
-        static bool IsStuckOutput(string reply) => AssistantInterrogative.IsMatch((reply ?? "").Trim());
+        static bool IsModelQuestion(string reply) => AssistantInterrogative.IsMatch((reply ?? "").Trim());
 
         /// <summary>No script and no text, or only a promise to act ("I need to run ...").</summary>
         static bool IsEmptyOrStalling(string script, string reply) =>
@@ -401,7 +401,7 @@ namespace Dalnero
             Regex.IsMatch(text ?? "", "\\b(?:I wasn't able to complete that|I was unable to|I apologi[sz]e|I'm sorry|I am sorry|I cannot|I can't)\\b", RegexOptions.IgnoreCase);
 
         /// <summary>A script that deletes, or a request to delete, waits for a yes.</summary>
-        static bool MatchesActionIntent(string prompt, string script) =>
+        static bool MatchesDestructiveIntent(string prompt, string script) =>
             DestructiveCode.IsMatch(script ?? "") || DestructiveIntent.IsMatch(prompt ?? "");
 
         /// <summary>
@@ -410,7 +410,7 @@ namespace Dalnero
         /// </summary>
         bool ShouldRetryEmpty(string prompt, string reply)
         {
-            var handler = new ReplyHandler { InputText = reply, Panel = this, UserText = prompt };
+            var handler = new ReplyHandler { Reply = reply, Panel = this, UserText = prompt };
             handler.Run();
             return handler.IsHandled;
         }
@@ -456,9 +456,9 @@ namespace Dalnero
         /// <summary>Says which queued lines did not run, and clears the queue.</summary>
         void ReportStoppedSteps(bool replaced)
         {
-            if (ChatLog == null) return;
-            List<string> skipped = ChatLog.Skip(currentStepIndex).ToList();
-            ChatLog = null;
+            if (queuedSteps == null) return;
+            List<string> skipped = queuedSteps.Skip(currentStepIndex).ToList();
+            queuedSteps = null;
             currentStepIndex = 0;
             isStepRunning = false;
             if (skipped.Count == 0) return;
@@ -466,7 +466,7 @@ namespace Dalnero
                 + string.Join("\n", skipped.Select(step => "• " + step)));
         }
 
-        void ShowPlaybookAsync() =>
+        void ShowPlaybookHint() =>
             AddMessage("status", "▶ runs a workflow again, 🗑 removes it from the Playbook.");
 
         async void OnResultSettled()
@@ -479,7 +479,7 @@ namespace Dalnero
                 await ProcessQueueAsync();
                 return;
             }
-            if (ChatLog != null && !isStepRunning) await ContinueAsync();
+            if (queuedSteps != null && !isStepRunning) await ContinueAsync();
         }
 
         // ---------- The result of a script ----------
@@ -500,7 +500,7 @@ namespace Dalnero
             string output = (string)result["output"] ?? "";
             bool success = (bool?)result["success"] ?? false;
             List<string> details = result["details"]?.ToObject<List<string>>() ?? new List<string>();
-            string vaultPath = ChatInput;
+            string vaultPath = currentVaultScript;
 
             if (pdfImportRunning)
             {
@@ -526,7 +526,7 @@ namespace Dalnero
                     AddMessage("assistant", text.Length > 0 ? text : "Done.");
                     AwaitingClarification = message.TrimEnd().EndsWith("?");
                     TryStartClarification(message);
-                    isStartupDone = false;
+                    suggestionsShown = false;
                     EnsureSuggestions();
                 }
             }
@@ -663,13 +663,13 @@ namespace Dalnero
             }
         }
 
-        private sealed class DeferredPromptAction
+        private sealed class RoutedScriptAction
         {
             public MessageContext Context;
             // The routed vault script.
-            public string Prompt;
+            public string ScriptFile;
 
-            internal void SendDeferredPrompt() => Context.Panel.RunScript(Prompt, Context.Prompt, null);
+            internal void RunRoutedScript() => Context.Panel.RunScript(ScriptFile, Context.Prompt, null);
         }
 
         private sealed class DeferredNoticeAction
@@ -759,11 +759,11 @@ namespace Dalnero
 
         private struct ErrorClassifierState
         {
-            public string Pattern;
+            public string Text;
             public StringComparison Comparison;
         }
 
         static bool ContainsTerm(string term, ref ErrorClassifierState state) =>
-            (state.Pattern ?? "").IndexOf(term, state.Comparison) >= 0;
+            (state.Text ?? "").IndexOf(term, state.Comparison) >= 0;
     }
 }
