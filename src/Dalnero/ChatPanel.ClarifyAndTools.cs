@@ -114,7 +114,7 @@ namespace Dalnero
             VaultParam param = PendingParams[0];
             // If extraction fails or yields only whitespace, the whole reply, minus quoting,
             // becomes the value.
-            if (!ApplyParamValue(PendingClarifyEntry, param, reply, out string value) || string.IsNullOrWhiteSpace(value))
+            if (!TryExtractParameterValue(PendingClarifyEntry, param, reply, out string value) || string.IsNullOrWhiteSpace(value))
                 value = NormalizeQuotedText(reply);
             if (ParseParamKind(param.Name) == ParamKind.PrimaryAlt) value = value.ToUpperInvariant();
 

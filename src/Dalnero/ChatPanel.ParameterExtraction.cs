@@ -26,21 +26,21 @@ namespace Dalnero
         // worse than leaving the model's output alone, so every branch only fires
         // on an unambiguous inference and otherwise returns false.
         // Returns true if a value was inferred; false if left untouched.
-        private static bool ApplyParamValue(string tableId, VaultParam p, string userText, out string normalized)
+        private static bool TryExtractParameterValue(string scriptFile, VaultParam p, string userText, out string normalized)
         {
             normalized = "";
             if (string.IsNullOrWhiteSpace(userText)) return false;
 
-            string ek = GetScriptPrefix(tableId);
-            if (ek == "B2-04") return TryExtractSheetTarget(p, userText, out normalized);
-            if (ek == "E1-03") return TryExtractHeight(p, userText, out normalized);
-            if (ek == "C1-07") return TryExtractScheduleTarget(p, userText, out normalized);
-            if (ek == "B4-23") return TryExtractViewName(p, userText, out normalized);
-            if (ek == "B2-31" || ek == "B2-33") return TryExtractColorComponent(p, userText, out normalized);
-            if (ek == "B2-15") return TryExtractViewOption(p, userText, out normalized);
-            if (ek == "B1-15") return TryExtractFindReplaceText(p, userText, out normalized);
-            if (ek == "B2-13") return TryExtractSheetParameter(p, userText, out normalized);
-            if (ek == "D1-03") return TryExtractSiteQuery(p, userText, out normalized);
+            string scriptId = GetScriptPrefix(scriptFile);
+            if (scriptId == "B2-04") return TryExtractSheetTarget(p, userText, out normalized);
+            if (scriptId == "E1-03") return TryExtractHeight(p, userText, out normalized);
+            if (scriptId == "C1-07") return TryExtractScheduleTarget(p, userText, out normalized);
+            if (scriptId == "B4-23") return TryExtractViewName(p, userText, out normalized);
+            if (scriptId == "B2-31" || scriptId == "B2-33") return TryExtractColorComponent(p, userText, out normalized);
+            if (scriptId == "B2-15") return TryExtractViewOption(p, userText, out normalized);
+            if (scriptId == "B1-15") return TryExtractFindReplaceText(p, userText, out normalized);
+            if (scriptId == "B2-13") return TryExtractSheetParameter(p, userText, out normalized);
+            if (scriptId == "D1-03") return TryExtractSiteQuery(p, userText, out normalized);
 
             switch (ParseParamKind(p.Name))
             {
@@ -102,7 +102,7 @@ namespace Dalnero
                     return false;
                 }
                 case ParamKind.Quaternary:
-                    // F3: quoted names are the most reliable ("Rename L1 to \"Main Level\"")
+                    // Quoted names are the most reliable ("Rename L1 to \"Main Level\"")
                     {
                         var qm = Regex.Match(userText, "\"([^\"]+)\"");
                         if (!qm.Success)
@@ -167,7 +167,7 @@ namespace Dalnero
                         // quotient plus any whole inches before it, so "1/8" yields "0.1250" and
                         // "5 1/2" yields "5.5000"; a zero denominator falls through to the inch
                         // pattern instead of dividing by zero.
-                        if (den > 0) { double feet = (m.Groups[1].Success ? double.Parse(m.Groups[1].Value, inv) : 0) + double.Parse(m.Groups[2].Value, inv) / den; normalized = feet.ToString("F4", inv); return true; }
+                        if (den > 0) { double inches = (m.Groups[1].Success ? double.Parse(m.Groups[1].Value, inv) : 0) + double.Parse(m.Groups[2].Value, inv) / den; normalized = inches.ToString("F4", inv); return true; }
                     }
                     // Inches: "6"", "9in", "6 inches"
                     m = Regex.Match(userText, @"\b(\d+(?:\.\d+)?)\s*(?:""|''|inch(?:es)?\b|in\b)", RegexOptions.IgnoreCase);

@@ -325,7 +325,7 @@ namespace Dalnero
             {
                 string value = null;
                 if (answers == null || !answers.TryGetValue(param.Name, out value))
-                    ApplyParamValue(GetScriptPrefix(entry.CsharpFile), param, request, out value);
+                    TryExtractParameterValue(entry.CsharpFile, param, request, out value);
                 if (!string.IsNullOrWhiteSpace(value)) code = ApplyParamValue(code, param, value);
                 else if (param.Required) missing.Add(param);
             }
@@ -349,7 +349,7 @@ namespace Dalnero
             return match.Success ? match.Value.ToUpperInvariant() : "";
         }
 
-        /// <summary>Which extraction rule of ApplyParamValue a parameter name takes.</summary>
+        /// <summary>Which extraction rule of TryExtractParameterValue a parameter name takes.</summary>
         static ParamKind ParseParamKind(string name)
         {
             string key = Regex.Replace(name ?? "", "[^A-Za-z0-9]", "").ToLowerInvariant();
