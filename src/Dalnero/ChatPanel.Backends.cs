@@ -115,7 +115,7 @@ namespace Dalnero
 
             var request = new HttpRequestMessage(
                 HttpMethod.Post,
-                PdfOutputFolder);
+                CloudflareUrl);
             string apiKey = ApiModels.License.LoadLicenseKey();
             request.Headers.Add(
                 "Authorization",
@@ -189,7 +189,7 @@ namespace Dalnero
             };
             var request = new HttpRequestMessage(
                 HttpMethod.Post,
-                PdfOutputFolder);
+                CloudflareUrl);
             request.Headers.Add(
                 "Authorization",
                 "Bearer " + ApiModels.License.LoadLicenseKey());

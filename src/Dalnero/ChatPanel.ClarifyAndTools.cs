@@ -214,9 +214,9 @@ namespace Dalnero
             // argument is the literal "-".
             var startInfo = new ProcessStartInfo { FileName = processorExe, UseShellExecute = true };
             startInfo.ArgumentList.Add(pdfPath);
-            startInfo.ArgumentList.Add($"{PdfOutputFolder}");
+            startInfo.ArgumentList.Add(CloudflareUrl);
             startInfo.ArgumentList.Add("-");
-            startInfo.ArgumentList.Add($"{DalneroConfig.ModelId}");
+            startInfo.ArgumentList.Add(DalneroConfig.ModelId);
             // Process.Start can return null when the shell reuses an existing process; then no
             // exit handler is attached and only the watch timer tracks progress.
             context.RunningProcess = Process.Start(startInfo);

@@ -19,7 +19,7 @@ namespace Dalnero
 {
     public partial class ChatPanel : UserControl, IDockablePaneProvider
     {
-        static readonly string PdfOutputFolder = "https://ai-proxy.example";
+        static readonly string CloudflareUrl = "https://ai-proxy.example";
         /// <summary>
         /// static readonly: the config values are read once, when the type is first used. Later
         /// changes to DalneroConfig are not seen until the add-in reloads.
