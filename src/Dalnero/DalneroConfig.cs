@@ -131,26 +131,23 @@ namespace Dalnero {
         /// Morning-briefing flag. Default off. Env DALNERO_BRIEFING wins; then
         /// dalnero.settings.json morning_briefing.
         /// </summary>
-        public static bool MorningBriefing { get {
-                // Each flag is resolved once per process and cached, so later changes to the env
-                // var or settings file are not seen until restart.
-                bool flag = morningBriefing ?? (morningBriefing = ResolveMorningBriefing()).Value;
-                return flag;
-            } }
+        // Each flag is resolved once per process and cached, so later changes to the env
+        // var or settings file are not seen until restart.
+        public static bool MorningBriefing => morningBriefing ?? (morningBriefing = ResolveMorningBriefing()).Value;
 
         private static bool ResolveMorningBriefing() {
         string b = Environment.GetEnvironmentVariable("DALNERO_BRIEFING");
         if (!string.IsNullOrWhiteSpace(b))
             return b.Trim() == "1" || b.Trim().Equals("true", StringComparison.OrdinalIgnoreCase);
         try {
-            var _cctr = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
-            var _ccj = Path.Combine(_cctr, "dalnero.settings.json");
-            if (File.Exists(_ccj)) {
-                var _ccjo = JObject.Parse(File.ReadAllText(_ccj));
+            var dir = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
+            var jsonPath = Path.Combine(dir, "dalnero.settings.json");
+            if (File.Exists(jsonPath)) {
+                var j = JObject.Parse(File.ReadAllText(jsonPath));
                 // A non-boolean value here throws, the catch swallows it, and the result is the
                 // false default.
-                var _ccmb = (bool?)_ccjo["morning_briefing"];
-                if (_ccmb.HasValue) return _ccmb.Value;
+                var flag = (bool?)j["morning_briefing"];
+                if (flag.HasValue) return flag.Value;
             }
         } catch { }
         return false;
@@ -161,22 +158,19 @@ namespace Dalnero {
         /// then dalnero.settings.json "dogfood" (read from the same dir as the DLL).
         /// Defaults false (release mode) if neither is set.
         /// </summary>
-        public static bool DogfoodMode { get {
-                bool flag = dogfoodMode ?? (dogfoodMode = ResolveDogfoodMode()).Value;
-                return flag;
-            } }
+        public static bool DogfoodMode => dogfoodMode ?? (dogfoodMode = ResolveDogfoodMode()).Value;
 
         private static bool ResolveDogfoodMode() {
         string b = Environment.GetEnvironmentVariable("DALNERO_DOGFOOD");
         if (!string.IsNullOrWhiteSpace(b))
             return b.Trim() == "1" || b.Trim().Equals("true", StringComparison.OrdinalIgnoreCase);
         try {
-            var _dftr = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
-            var _dfj = Path.Combine(_dftr, "dalnero.settings.json");
-            if (File.Exists(_dfj)) {
-                var _dfjo = JObject.Parse(File.ReadAllText(_dfj));
-                var _dfv = (bool?)_dfjo["dogfood"];
-                if (_dfv.HasValue) return _dfv.Value;
+            var dir = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
+            var jsonPath = Path.Combine(dir, "dalnero.settings.json");
+            if (File.Exists(jsonPath)) {
+                var j = JObject.Parse(File.ReadAllText(jsonPath));
+                var flag = (bool?)j["dogfood"];
+                if (flag.HasValue) return flag.Value;
             }
         } catch { }
         return false;
@@ -186,22 +180,19 @@ namespace Dalnero {
         /// Escape hatch for the idling script runner. Env DALNERO_DISABLE_IDLING wins;
         /// then "disable_idling" in dalnero.settings.json next to the DLL. Defaults false.
         /// </summary>
-        public static bool DisableIdling { get {
-                bool flag = disableIdling ?? (disableIdling = ResolveDisableIdling()).Value;
-                return flag;
-            } }
+        public static bool DisableIdling => disableIdling ?? (disableIdling = ResolveDisableIdling()).Value;
 
         private static bool ResolveDisableIdling() {
         string b = Environment.GetEnvironmentVariable("DALNERO_DISABLE_IDLING");
         if (!string.IsNullOrWhiteSpace(b))
             return b.Trim() == "1" || b.Trim().Equals("true", StringComparison.OrdinalIgnoreCase);
         try {
-            var _dctr = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
-            var _dcj = Path.Combine(_dctr, "dalnero.settings.json");
-            if (File.Exists(_dcj)) {
-                var _dcjo = JObject.Parse(File.ReadAllText(_dcj));
-                var _dcmb = (bool?)_dcjo["disable_idling"];
-                if (_dcmb.HasValue) return _dcmb.Value;
+            var dir = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
+            var jsonPath = Path.Combine(dir, "dalnero.settings.json");
+            if (File.Exists(jsonPath)) {
+                var j = JObject.Parse(File.ReadAllText(jsonPath));
+                var flag = (bool?)j["disable_idling"];
+                if (flag.HasValue) return flag.Value;
             }
         } catch { }
         return false;
@@ -212,14 +203,14 @@ namespace Dalnero {
         // A whitespace-only env var counts as unset and falls through to the settings file.
         if (!string.IsNullOrWhiteSpace(d)) return d.Trim();
         try {
-            var _dm_tr = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
-            var _dm_j = Path.Combine(_dm_tr, "dalnero.settings.json");
-            if (File.Exists(_dm_j)) {
-                var _dm_jo = JObject.Parse(File.ReadAllText(_dm_j));
-                var _dm_m = (string)_dm_jo["model"];
+            var dir = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
+            var jsonPath = Path.Combine(dir, "dalnero.settings.json");
+            if (File.Exists(jsonPath)) {
+                var j = JObject.Parse(File.ReadAllText(jsonPath));
+                var model = (string)j["model"];
                 // A blank "model" entry is treated as absent, so DefaultModel is used rather than
                 // an empty id.
-                if (!string.IsNullOrWhiteSpace(_dm_m)) return _dm_m.Trim();
+                if (!string.IsNullOrWhiteSpace(model)) return model.Trim();
             }
         } catch { /* ignore config read errors */ }
         // Also reached when the settings file is missing or unreadable, because read errors are
@@ -231,12 +222,12 @@ namespace Dalnero {
         string e = Environment.GetEnvironmentVariable("DALNERO_LOCAL_MODEL");
         if (!string.IsNullOrWhiteSpace(e)) return e.Trim();
         try {
-            var _lm_tr = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
-            var _lm_j = Path.Combine(_lm_tr, "dalnero.settings.json");
-            if (File.Exists(_lm_j)) {
-                var _lm_jo = JObject.Parse(File.ReadAllText(_lm_j));
-                var _lm_m = (string)_lm_jo["local_model"];
-                if (!string.IsNullOrWhiteSpace(_lm_m)) return _lm_m.Trim();
+            var dir = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
+            var jsonPath = Path.Combine(dir, "dalnero.settings.json");
+            if (File.Exists(jsonPath)) {
+                var j = JObject.Parse(File.ReadAllText(jsonPath));
+                var model = (string)j["local_model"];
+                if (!string.IsNullOrWhiteSpace(model)) return model.Trim();
             }
         } catch { /* ignore config read errors */ }
         return DefaultLocalModel;
@@ -246,12 +237,12 @@ namespace Dalnero {
         string e = Environment.GetEnvironmentVariable("DALNERO_LOCAL_URL");
         if (!string.IsNullOrWhiteSpace(e)) return e.Trim();
         try {
-            var _lu_tr = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
-            var _lu_j = Path.Combine(_lu_tr, "dalnero.settings.json");
-            if (File.Exists(_lu_j)) {
-                var _lu_jo = JObject.Parse(File.ReadAllText(_lu_j));
-                var _lu_u = (string)_lu_jo["local_url"];
-                if (!string.IsNullOrWhiteSpace(_lu_u)) return _lu_u.Trim();
+            var dir = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
+            var jsonPath = Path.Combine(dir, "dalnero.settings.json");
+            if (File.Exists(jsonPath)) {
+                var j = JObject.Parse(File.ReadAllText(jsonPath));
+                var url = (string)j["local_url"];
+                if (!string.IsNullOrWhiteSpace(url)) return url.Trim();
             }
         } catch { /* ignore config read errors */ }
         return DefaultLocalUrl;
@@ -261,23 +252,20 @@ namespace Dalnero {
         /// Heartbeat freshness window (seconds). Default 6s. Env DALNERO_HEARTBEAT_STALE_SEC
         /// wins; then dalnero.settings.json heartbeat_stale_sec. Clamped to 2-60.
         /// </summary>
-        public static int HeartbeatStaleSec { get {
-                int num = heartbeatStaleSec ?? (heartbeatStaleSec = ResolveHeartbeatStaleSec()).Value;
-                return num;
-            } }
+        public static int HeartbeatStaleSec => heartbeatStaleSec ?? (heartbeatStaleSec = ResolveHeartbeatStaleSec()).Value;
 
         private static int ResolveHeartbeatStaleSec() {
         string b = Environment.GetEnvironmentVariable("DALNERO_HEARTBEAT_STALE_SEC");
         int v;
         if (string.IsNullOrWhiteSpace(b)) {
             try {
-                var _tr = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
-                var _j = Path.Combine(_tr, "dalnero.settings.json");
-                if (File.Exists(_j)) {
-                    var _jo = JObject.Parse(File.ReadAllText(_j));
+                var dir = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
+                var jsonPath = Path.Combine(dir, "dalnero.settings.json");
+                if (File.Exists(jsonPath)) {
+                    var j = JObject.Parse(File.ReadAllText(jsonPath));
                     // A numeric JSON value casts to its string form, so 10 and "10" both parse the
                     // same way.
-                    b = (string)_jo["heartbeat_stale_sec"];
+                    b = (string)j["heartbeat_stale_sec"];
                 }
             } catch { /* ignore config read errors */ }
         }
@@ -292,21 +280,18 @@ namespace Dalnero {
         /// Env DALNERO_RUN_TIMEOUT_SEC wins; then dalnero.settings.json run_timeout_sec.
         /// Clamped to 10-300, defaults to 30.
         /// </summary>
-        public static int RunTimeoutSec { get {
-                int num = runTimeoutSec ?? (runTimeoutSec = ResolveRunTimeoutSec()).Value;
-                return num;
-            } }
+        public static int RunTimeoutSec => runTimeoutSec ?? (runTimeoutSec = ResolveRunTimeoutSec()).Value;
 
         private static int ResolveRunTimeoutSec() {
         string b = Environment.GetEnvironmentVariable("DALNERO_RUN_TIMEOUT_SEC");
         int v;
         if (string.IsNullOrWhiteSpace(b)) {
             try {
-                var _tr = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
-                var _j = Path.Combine(_tr, "dalnero.settings.json");
-                if (File.Exists(_j)) {
-                    var _jo = JObject.Parse(File.ReadAllText(_j));
-                    b = (string)_jo["run_timeout_sec"];
+                var dir = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
+                var jsonPath = Path.Combine(dir, "dalnero.settings.json");
+                if (File.Exists(jsonPath)) {
+                    var j = JObject.Parse(File.ReadAllText(jsonPath));
+                    b = (string)j["run_timeout_sec"];
                 }
             } catch { /* ignore config read errors */ }
         }
@@ -320,21 +305,18 @@ namespace Dalnero {
         /// Env DALNERO_TEST_RAISE_DELAY_MS wins; then dalnero.settings.json key
         /// "test_raise_delay_ms". Default 0.
         /// </summary>
-        public static int TestRaiseDelayMs { get {
-                int num = testRaiseDelayMs ?? (testRaiseDelayMs = ResolveTestRaiseDelayMs()).Value;
-                return num;
-            } }
+        public static int TestRaiseDelayMs => testRaiseDelayMs ?? (testRaiseDelayMs = ResolveTestRaiseDelayMs()).Value;
 
         private static int ResolveTestRaiseDelayMs() {
         string b = Environment.GetEnvironmentVariable("DALNERO_TEST_RAISE_DELAY_MS");
         int v;
         if (string.IsNullOrWhiteSpace(b)) {
             try {
-                var _tr = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
-                var _j = Path.Combine(_tr, "dalnero.settings.json");
-                if (File.Exists(_j)) {
-                    var _jo = JObject.Parse(File.ReadAllText(_j));
-                    b = (string)_jo["test_raise_delay_ms"];
+                var dir = Path.GetDirectoryName(typeof(DalneroConfig).Assembly.Location) ?? "";
+                var jsonPath = Path.Combine(dir, "dalnero.settings.json");
+                if (File.Exists(jsonPath)) {
+                    var j = JObject.Parse(File.ReadAllText(jsonPath));
+                    b = (string)j["test_raise_delay_ms"];
                 }
             } catch { /* ignore config read errors */ }
         }
