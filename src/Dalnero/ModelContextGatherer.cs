@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json;
-using FormattingConfiguration = Newtonsoft.Json.Formatting;
 
 namespace Dalnero {
     /// <summary>
@@ -81,7 +80,7 @@ namespace Dalnero {
 
             ctx.WarningCount = doc.GetWarnings().Count;
 
-            string json = JsonConvert.SerializeObject(ctx, FormattingConfiguration.Indented);
+            string json = JsonConvert.SerializeObject(ctx, Formatting.Indented);
             Directory.CreateDirectory(IdlingScriptRunner.ExchangeFolder);
             // The whole file is overwritten each time, so readers always see one complete
             // snapshot, not an accumulation.
