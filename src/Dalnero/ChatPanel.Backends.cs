@@ -262,12 +262,10 @@ namespace Dalnero
 
             // An empty choices array or a missing message throws at runtime through the dynamic
             // access.
-            string choice = (string)((dynamic)obj)
+            return (string)((dynamic)obj)
                 .choices[0]
                 .message
                 .content;
-
-            return choice;
         }
 
         // ---------- Saved license check ----------

@@ -317,8 +317,7 @@ namespace Dalnero
             this.lastPrompt = composed;
             LogRoutingEvent(userText, 100, null, "CLARIFY-REPLY");
             var answer = await this.GetModelReplyAsync();
-            var raw = answer;
-            if (this.ShouldRetryEmpty(composed, raw))
+            if (this.ShouldRetryEmpty(composed, answer))
             {
                 var followUp = await this.GetModelReplyAsync();
                 this.ShouldRetryEmpty(composed, followUp);
@@ -376,9 +375,7 @@ namespace Dalnero
 
         private async void OnRunClicked(object sender, RoutedEventArgs e)
         {
-            var button = sender as Button;
-            var tag = button == null ? null : button.Tag;
-            var label = tag as string;
+            var label = (sender as Button)?.Tag as string;
             if (label != null)
             {
                 // Tags starting with "vault:" run the saved script named after those six
