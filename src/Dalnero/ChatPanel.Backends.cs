@@ -159,7 +159,7 @@ namespace Dalnero
                 ModelId,
                 obj,
                 attemptCount > 0 ? $"codegen attempt {attemptCount + 1}"
-                    : consecutiveEmpty > 0 ? $"continuation {consecutiveEmpty}"
+                    : continuationCount > 0 ? $"continuation {continuationCount}"
                     : "codegen");
 
             JToken outputTokens = obj["usage"]?["output_tokens"];

@@ -220,15 +220,15 @@ namespace Dalnero
                                 // such answers in a row that carried a script are tolerated; the
                                 // third is reported as unclear and resets the counter instead of
                                 // running anything.
-                                if (Panel.consecutiveEmpty >= 2)
+                                if (Panel.continuationCount >= 2)
                                 {
                                     Panel.AddMessage("assistant", "I couldn't get a clear answer for that one.");
                                     AppendRoutingLog($"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\tLOOP-CAP\t{Panel.lastPrompt.Replace('\t', ' ').Replace('\n', ' ')}");
-                                    Panel.consecutiveEmpty = 0;
+                                    Panel.continuationCount = 0;
                                     Panel.EnsureSuggestions();
                                     return;
                                 }
-                                Panel.consecutiveEmpty++;
+                                Panel.continuationCount++;
                             }
                             if (MatchesDestructiveIntent(Panel.lastPrompt, script))
                             {

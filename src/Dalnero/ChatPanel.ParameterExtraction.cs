@@ -450,9 +450,9 @@ namespace Dalnero
             if (next.Success)
             {
                 // A chained instruction ("... to JD set checked by to MK", or "... to JD and set
-                // checked by to MK") is stored in PendingInput and cut from this value, with the
+                // checked by to MK") is stored in ChainedRequest and cut from this value, with the
                 // "and" between them, so only the first assignment is applied here.
-                PendingInput = value.Substring(next.Groups[1].Index).Trim();
+                ChainedRequest = value.Substring(next.Groups[1].Index).Trim();
                 value = value.Substring(0, next.Index);
             }
             name = CleanTargetText(name);

@@ -188,7 +188,7 @@ namespace Dalnero
         void OnCancelClicked(object sender, RoutedEventArgs e)
         {
             cancelRequested = true;
-            consecutiveEmpty = 0;
+            continuationCount = 0;
             // pdfImportRunning is read before StopRaise, because StopRaise resets it to false.
             bool wasImporting = pdfImportRunning;
             StopRaise("CANCEL");

@@ -32,7 +32,7 @@ namespace Dalnero
             var context = new MessageContext();
             context.Panel = this;
             context.Prompt = text;
-            this.consecutiveEmpty = 0;
+            this.continuationCount = 0;
             this.attemptCount = 0;
             this.lastPrompt = context.Prompt;
             // While the poll timer runs, an earlier script is still executing, so the new text is

@@ -68,7 +68,7 @@ namespace Dalnero
         readonly Dictionary<string, string> CollectedAnswers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         string LastUserRequest;
         // A second instruction chained onto a sheet parameter request; it runs after the first.
-        static string PendingInput;
+        static string ChainedRequest;
         readonly List<VaultEntry> GatedEntries = new List<VaultEntry>();
         string GatedRequest = "";
         int GatedScore;
@@ -98,7 +98,7 @@ namespace Dalnero
         TextBox analyzingText;
         DispatcherTimer PdfTimer;
         int attemptCount;
-        int consecutiveEmpty;
+        int continuationCount;
         int emptyResponseStrikes;
         string lastPrompt = "";
         // A clarifying question of the model and the request it was asked for.
@@ -319,7 +319,7 @@ namespace Dalnero
             }
             AwaitingClarification = false;
             LastUserRequest = request;
-            PendingInput = null;
+            ChainedRequest = null;
             var missing = new List<VaultParam>();
             foreach (VaultParam param in entry.Parameters)
             {
@@ -471,8 +471,8 @@ namespace Dalnero
 
         async void OnResultSettled()
         {
-            string next = PendingInput;
-            PendingInput = null;
+            string next = ChainedRequest;
+            ChainedRequest = null;
             if (next != null && !IsCompoundBusy)
             {
                 InputBox.Text = next;
